@@ -29,3 +29,50 @@ namespace Foundation.Update
         InvalidUpdateFile
     }
 }
+
+namespace Foundation.Update
+{
+    using System.IO;
+    using System.Threading.Tasks;
+    using Vpn.ServiceDiscovery;
+
+    internal sealed class UpdateChecker : IUpdateChecker
+    {
+        private readonly IUpdateHistorian _updateHistorian;
+
+        public UpdateChecker(IUpdateHistorian updateHistorian)
+        {
+            _updateHistorian = Annotations.Check.NotNull(updateHistorian, nameof(updateHistorian));
+        }
+
+        /// <summary>
+        /// Throws unless the stored update is newer than the running version and its file is valid.
+        /// </summary>
+        public Task CheckUpdate(UpdateConfig updateConfig)
+        {
+            var updateInfo = _updateHistorian.GetLastUpdateInfo();
+            if (updateInfo?.Version == null || updateInfo.Version <= updateConfig.CurrentVersion)
+            {
+                throw new UpdateException(UpdateError.NoUpdateInfo);
+            }
+
+            return CheckUpdateFile(updateConfig, updateInfo);
+        }
+
+        public Task CheckUpdateFile(UpdateConfig updateConfig, UpdateInfo updateInfo)
+        {
+            var updateFile = new FileInfo(updateConfig.UpdateFilePath);
+            if (!updateFile.Exists)
+            {
+                throw new UpdateException(UpdateError.NoUpdateFile);
+            }
+
+            if (updateFile.Length != updateInfo.Size)
+            {
+                throw new UpdateException(UpdateError.InvalidUpdateFileSize);
+            }
+
+            return Task.CompletedTask;
+        }
+    }
+}

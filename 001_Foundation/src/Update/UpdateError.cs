@@ -18,6 +18,7 @@ namespace Foundation.Update
         /// value.
         /// </summary>
         InvalidUpdateFileSize = 100,
+        FileChecksumMismatch = InvalidUpdateFileSize,
         InvalidUpdateFileHash = 101,
         InvalidUpdateFileSignature = 102,
         InvalidUpdateFileProcess = 103,

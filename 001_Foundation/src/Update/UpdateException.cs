@@ -34,6 +34,14 @@ namespace Foundation.Update
         /// Initializes the exception for the updater service.
         /// </summary>
         /// <param name="updaterError">A specific updater error.</param>
+        public UpdateException(UpdateError updaterError)
+            : this(updaterError, string.Empty, null)
+        { }
+
+        /// <summary>
+        /// Initializes the exception for the updater service.
+        /// </summary>
+        /// <param name="updaterError">A specific updater error.</param>
         /// <param name="message">The message to supply.</param>
         public UpdateException(UpdateError updaterError, string message)
             : this(updaterError, message, null)

@@ -23,10 +23,13 @@ namespace Foundation.Update
                 if (waitForExit)
                 {
                     process.WaitForExit();
-                }
 
-                throw new UpdateException(UpdateError.InvalidUpdateFileExitCode,
-                                           $"ExitCode: {process.ExitCode}");
+                    if (process.ExitCode != 0)
+                    {
+                        throw new UpdateException(UpdateError.InvalidUpdateFileExitCode,
+                                                   $"ExitCode: {process.ExitCode}");
+                    }
+                }
             }
         }
     }

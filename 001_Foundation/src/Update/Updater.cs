@@ -1,7 +1,6 @@
 using Foundation.Annotations;
 using Foundation.Extensions;
 using Foundation.Vpn;
-using Foundation.Vpn.Messaging;
 using Foundation.Vpn.ServiceDiscovery;
 using NLog;
 using System;
@@ -258,7 +257,7 @@ namespace Foundation.Update
 			var lastAttempt = _updateHistorian.GetLastUpdateAttempt();
 			var updateAttempt = new UpdateAttempt
 			{
-				AttemptNo = lastAttempt?.AttemptNo ?? 2,
+				AttemptNo = (lastAttempt?.AttemptNo ?? 0) + 1,
 				LastError = updateError,
 				UpdateUrl = updateUrl,
 				OldVersion = _updateConfig.CurrentVersion,

@@ -13,7 +13,6 @@ using Foundation.Common.Threading;
 using Foundation.Extensions;
 
 using Calnoren.Client.Application;
-using Calnoren.Client.Resources;
 using Calnoren.Client.UI.Auxiliary;
 
 using NLog;

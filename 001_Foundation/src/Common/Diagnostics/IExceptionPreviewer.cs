@@ -1,0 +1,10 @@
+namespace Foundation.Common.Diagnostics
+{
+    /// <summary>
+    /// Looks at an exception before it is reported.
+    /// </summary>
+    public interface IExceptionPreviewer
+    {
+        void PreviewException(PreviewExceptionEventArgs e);
+    }
+}
