@@ -115,7 +115,7 @@ namespace Calnoren.Tests.Foundation
 
         private static void MakeExecutable(string path) => Process.Start("chmod", "+x " + path).WaitForExit();
 
-        private sealed class Product : IProductInstance, IProductConfig
+        internal sealed class Product : IProductInstance, IProductConfig
         {
             public Product(string tempPath) => TempPath = Path.Combine(tempPath, "temp");
 
@@ -136,7 +136,7 @@ namespace Calnoren.Tests.Foundation
             public Task<UpdateInfo> QueryUpdateInfo(CancellationToken cancellationToken) => Task.FromResult(_offer);
         }
 
-        private sealed class Notificator : IUpdateNotificator
+        internal sealed class Notificator : IUpdateNotificator
         {
             public TaskCompletionSource<bool> Shown { get; } = new TaskCompletionSource<bool>();
 
@@ -149,7 +149,7 @@ namespace Calnoren.Tests.Foundation
             }
         }
 
-        private sealed class UserStatus : IUserStatus
+        internal sealed class UserStatus : IUserStatus
         {
             public bool IsPremium => false;
         }
