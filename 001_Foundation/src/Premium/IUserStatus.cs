@@ -1,3 +1,5 @@
+using System.Threading.Tasks;
+
 namespace Foundation.Premium
 {
     /// <summary>
@@ -6,5 +8,12 @@ namespace Foundation.Premium
     public interface IUserStatus
     {
         bool IsPremium { get; }
+
+        bool FreeCloudUsed { get; set; }
+
+        /// <summary>
+        /// Stores whether the user was found premium.
+        /// </summary>
+        Task SetPremium(bool premium);
     }
 }

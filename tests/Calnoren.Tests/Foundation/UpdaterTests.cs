@@ -152,6 +152,10 @@ namespace Calnoren.Tests.Foundation
         internal sealed class UserStatus : IUserStatus
         {
             public bool IsPremium => false;
+
+            public bool FreeCloudUsed { get; set; }
+
+            public Task SetPremium(bool premium) => Task.CompletedTask;
         }
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.Net.NetworkInformation;
 using Foundation.Common.Networking.NetworkInterfaceStatus;
 using NLog;
@@ -14,8 +15,8 @@ namespace Foundation.Common.Networking
     }
 
     /// <summary>
-    /// Measures, at each read, the round trip of a ping to the default gateway (the first hop of
-    /// every route out); zero when it cannot be measured.
+    /// Measures, at each read, the time a ping to the default gateway (the first hop of every
+    /// route out) takes to be answered; zero when it is not answered.
     /// </summary>
     public sealed class LatencyService : ILatencyService
     {
@@ -35,8 +36,10 @@ namespace Foundation.Common.Networking
                 {
                     using (var ping = new Ping())
                     {
+                        // Timed here: the reply's round trip has whole milliseconds only.
+                        var stopwatch = Stopwatch.StartNew();
                         var reply = ping.Send(gateway, PingTimeoutMilliseconds);
-                        return reply.Status == IPStatus.Success ? TimeSpan.FromMilliseconds(reply.RoundtripTime) : TimeSpan.Zero;
+                        return reply.Status == IPStatus.Success ? stopwatch.Elapsed : TimeSpan.Zero;
                     }
                 }
                 catch (Exception ex) when (ex is PingException || ex is InvalidOperationException || ex is NotSupportedException)

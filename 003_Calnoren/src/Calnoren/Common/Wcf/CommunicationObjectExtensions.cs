@@ -1,0 +1,20 @@
+using System;
+using System.ServiceModel;
+using System.Threading.Tasks;
+
+namespace Calnoren.Common.Wcf
+{
+    /// <summary>
+    /// Asynchronous forms of the communication objects' operations.
+    /// </summary>
+    public static class CommunicationObjectExtensions
+    {
+        /// <summary>
+        /// Closes <paramref name="communicationObject"/>; its exceptions (timeout, communication, disposed) come as they are.
+        /// </summary>
+        public static Task CloseAsync(this ICommunicationObject communicationObject, TimeSpan timeout)
+        {
+            return Task.Factory.FromAsync(communicationObject.BeginClose, communicationObject.EndClose, timeout, null);
+        }
+    }
+}
