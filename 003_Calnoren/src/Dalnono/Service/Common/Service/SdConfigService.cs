@@ -3,6 +3,7 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 
+using Foundation.Common;
 using Foundation.Common.Diagnostics;
 using Foundation.Common.Events;
 using Foundation.Common.Threading;
