@@ -3,7 +3,7 @@ using Foundation.Common.Data;
 
 namespace Service
 {
-    internal sealed class SrvService
+    internal sealed class SrvService : Calnoren.Service.Common.IGracefulChecker
     {
         /// <summary>
         /// Holds the flag in the shared container, so writes through IsRunning reach it rather than

@@ -8,6 +8,7 @@ using Foundation.Common.Debugging;
 using Foundation.Common.Diagnostics;
 using Foundation.Extensions;
 using Calnoren.Common.Support;
+using ServiceRunner;
 using NLog;
 
 namespace welratia

@@ -228,6 +228,7 @@ namespace Calnoren.Common.Rpc
         [OperationContract]
         Task<double> GetBandwidthLimitRemainingMicroseconds();
 
+        // Named explicitly, as in IManagementChannel2.
         [OperationContract(Name = nameof(GetVersionStringAsync))]
         Task<string> GetVersionStringAsync();
 

@@ -10,11 +10,12 @@ namespace Calnoren.Common.Wcf
     public static class CommunicationObjectExtensions
     {
         /// <summary>
-        /// Closes <paramref name="communicationObject"/>; its exceptions (timeout, communication, disposed) come as they are.
+        /// Closes <paramref name="communicationObject"/> on the thread pool (Mono's ServiceHost fails
+        /// in BeginClose); its exceptions (timeout, communication, disposed) come as they are.
         /// </summary>
         public static Task CloseAsync(this ICommunicationObject communicationObject, TimeSpan timeout)
         {
-            return Task.Factory.FromAsync(communicationObject.BeginClose, communicationObject.EndClose, timeout, null);
+            return Task.Run(() => communicationObject.Close(timeout));
         }
     }
 }

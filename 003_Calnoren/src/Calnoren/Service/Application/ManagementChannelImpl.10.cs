@@ -10,8 +10,6 @@ using System.ServiceModel;
 using System.Threading.Tasks;
 
 using Foundation.Common;
-using Foundation.Common.Licensing;
-using Foundation.Common.Support;
 using Foundation.Common.Tracking;
 using Foundation.Common.Threading;
 using Foundation.Common.Diagnostics;
@@ -19,7 +17,6 @@ using Foundation.Common.Networking;
 using Foundation.Common.Rpc;
 using Foundation.Common.Rpc.Subscription;
 using Foundation.Update;
-using Foundation.Support;
 
 using Calnoren.Service.Common;
 using Calnoren.Common.Rpc;

@@ -1,92 +1,26 @@
 using System;
 using Calnoren.Common.Rpc;
 using Foundation.Vpn.Sdk;
-using Foundation.Common.Rpc.BackendService;
 using Foundation.Vpn.Common;
 using Foundation.Common.Rpc.Subscription;
 using Foundation.Common.Tracking;
-using EnumExtention = Foundation.Common.Extensions.EnumExtention;
 using System.Threading;
 using System.Threading.Tasks;
 using Foundation.Common;
 using Foundation.Common.Networking;
 using Foundation.Vpn;
-using Foundation.Common.Rpc.Channel;
-using Foundation.Common.Rpc.Support;
 using System.Globalization;
 using Calnoren.Common.Wcf;
 using System.ServiceModel;
-using Calnoren.Common.Rpc.Support;
 using Calnoren.Service.Backend.VpnConnection;
 using Foundation.Common.Rpc;
 using Bool = Foundation.Common.Bool;
-using AutoLogin = Foundation.Common.Rpc.Application.AutoLogin;
 using Foundation.Common.Threading;
 
 namespace Calnoren.Service.Application
 {
-  [ServiceBehavior(InstanceContextMode = InstanceContextMode.Single, ConcurrencyMode = ConcurrencyMode.Multiple)]
-  [ErrorHandlerBehavior] public partial class ManagementChannelImpl : IManagementChannel, IAsyncDisposable
+  public partial class ManagementChannelImpl : IManagementChannel, IAsyncDisposable
   {
-    /// <summary>
-    /// Async void event handler; every failure must be caught here, because an exception escaping
-    /// it would not reach the raiser.
-    /// </summary>
-    async void OnSubscriptionStatusChanged(object sender, ValueEventArgs<SubscriptionStatus> args)
-    {
-      Logger.Trace("Subscription status changed.");
-
-      var status = args.Value;
-
-      try
-      {
-        _eventsBroadcaster.OnSubscriptionChanged(status);
-
-        var premium = status.FindPackage(PackageId.Premium);
-
-        var hasNoPremium = premium == null || premium.HasExpired;
-
-        if (hasNoPremium)
-        {
-          // Without an active premium package the location always falls back to the default.
-          _virtualLocation.Value = VpnLocation.Default.Code;
-        }
-        else if (_preselectedVirtualLocation != null)
-        {
-          _virtualLocation.Value = _preselectedVirtualLocation;
-        }
-
-        // A preselected location applies to one subscription change only and is cleared even when
-        // it was not used.
-        _preselectedVirtualLocation = null;
-
-        if (await WaitForUiClientConnected(UiClientConnectTimeout))
-        {
-          if (!_vpnConnectionService.IsDisconnected())
-          {
-            // Only a paid-only setup with no premium disconnects; the flag is cleared first so a
-            // later resume does not reconnect.
-            if (IsPaidOnly() && hasNoPremium)
-            {
-              _wasConnected.Value = false;
-
-              await _vpnConnectionService.Disconnect("subscription expired");
-            }
-            else
-            {
-              Logger.Trace("Reconnecting after subscription change.");
-
-              await InternalReconnect();
-            }
-          }
-        }
-      }
-      catch (Exception e)
-      {
-        Logger.Error(e, "Failed to handle subscription change.");
-      }
-    }
-
     async Task InternalOnResume()
     {
       Logger.Trace("Handling resume.");

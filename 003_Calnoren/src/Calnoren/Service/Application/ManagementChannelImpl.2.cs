@@ -14,7 +14,6 @@ namespace Calnoren.Service.Application
     using Foundation.Common;
     using Foundation.Common.Data;
     using Foundation.Common.Logging;
-    using Foundation.Common.Logging.Carrier;
     using Foundation.Common.Networking;
     using Foundation.Common.NotificationChannel;
     using Foundation.Common.Rpc;
@@ -318,7 +317,7 @@ namespace Calnoren.Service.Application
             _metaEventTracker =
                     _serviceRegistry.GetInstance<IMetaEventTracker>();
             _gracefulChecker =
-                    _serviceRegistry.GetInstance<GracefulChecker>();
+                    _serviceRegistry.GetInstance<IGracefulChecker>();
             _firstRunService =
                 _serviceRegistry.GetInstance<IFirstRunService>();
             TrackAppStartEvent();

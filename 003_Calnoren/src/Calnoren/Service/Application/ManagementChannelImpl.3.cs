@@ -13,7 +13,6 @@ namespace Calnoren.Service.Application
     using Foundation.Vpn.Sdk;
     using Calnoren.Common;
     using Calnoren.Common.Rpc;
-    using Calnoren.Common.Rpc.Imc;
     using Calnoren.Common.Support.Zendesk;
     using Calnoren.Common.Wcf;
     using NLog;
@@ -23,10 +22,7 @@ namespace Calnoren.Service.Application
     using Foundation.Common.NotificationChannel;
     using Foundation.Premium;
     using System.Linq;
-    using Calnoren.Service.Storage;
-    using Foundation.Common.UserFeedback;
     using Calnoren.Common.Support;
-    using Calnoren.Common.Support.Request;
     using TimeZoneConverter;
 
     public partial class ManagementChannelImpl : IManagementChannel, IAsyncDisposable
@@ -94,7 +90,7 @@ namespace Calnoren.Service.Application
             // The client tag is projected through dj to get the product tag used as one candidate
             // channel value.
             var parsedProductTagProvider = clientTagProvider
-                .Project<string, string>(dj);
+                .Project<string, string>(ExtractLocationParamFrom);
 
             // Order matters: Coalesce is given the quirk override first and the value parsed from
             // the tag second.
@@ -416,7 +412,7 @@ namespace Calnoren.Service.Application
         {
             // The second argument fills the caller parameter explicitly, so the fault names this
             // string instead of the member name the compiler would otherwise supply.
-            return SafeInvoke<GeneralSettingsData>(dk, MGKBCNCGJBMBMCNDCPFDAIBGIANPOKNBJNPP.PMGHKJMFFJJOGAGDICELDLBMPBALANDDKCGB.COMJHLHHFNNLPOCNJJOBOJAAAOIIPJOFPCBF(3136));
+            return SafeInvoke<GeneralSettingsData>(ReadGeneralSettings, MGKBCNCGJBMBMCNDCPFDAIBGIANPOKNBJNPP.PMGHKJMFFJJOGAGDICELDLBMPBALANDDKCGB.COMJHLHHFNNLPOCNJJOBOJAAAOIIPJOFPCBF(3136));
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -435,7 +431,7 @@ namespace Calnoren.Service.Application
         [MethodImpl(MethodImplOptions.NoInlining)]
         public NetworkSettingsData GetNetworkSettings()
         {
-            return SafeInvoke<NetworkSettingsData>(dl, MGKBCNCGJBMBMCNDCPFDAIBGIANPOKNBJNPP.PMGHKJMFFJJOGAGDICELDLBMPBALANDDKCGB.COMJHLHHFNNLPOCNJJOBOJAAAOIIPJOFPCBF(3216));
+            return SafeInvoke<NetworkSettingsData>(ReadNetworkSettings, MGKBCNCGJBMBMCNDCPFDAIBGIANPOKNBJNPP.PMGHKJMFFJJOGAGDICELDLBMPBALANDDKCGB.COMJHLHHFNNLPOCNJJOBOJAAAOIIPJOFPCBF(3216));
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -451,7 +447,7 @@ namespace Calnoren.Service.Application
         [MethodImpl(MethodImplOptions.NoInlining)]
         public ConfigurablePropertyMetadata[] GetAdvancedConfiguration()
         {
-            return SafeInvoke<ConfigurablePropertyMetadata[]>(dm, MGKBCNCGJBMBMCNDCPFDAIBGIANPOKNBJNPP.PMGHKJMFFJJOGAGDICELDLBMPBALANDDKCGB.COMJHLHHFNNLPOCNJJOBOJAAAOIIPJOFPCBF(3296));
+            return SafeInvoke<ConfigurablePropertyMetadata[]>(GetConfigurationProperties, MGKBCNCGJBMBMCNDCPFDAIBGIANPOKNBJNPP.PMGHKJMFFJJOGAGDICELDLBMPBALANDDKCGB.COMJHLHHFNNLPOCNJJOBOJAAAOIIPJOFPCBF(3296));
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]

@@ -4,7 +4,6 @@ namespace Calnoren.Service.Application
   using System.Collections.Generic;
   using System.ServiceModel;
   using System.Threading.Tasks;
-  using FirstRun;
   using Calnoren.Common.Rpc;
   using Calnoren.Common.Support.Review;
   using Calnoren.Common.Support.Zendesk;
@@ -15,13 +14,10 @@ namespace Calnoren.Service.Application
   using Foundation.Common;
   using Foundation.Common.Atomic;
   using Foundation.Common.Data;
-  using Foundation.Common.ProxySettings.Context;
   using Foundation.Common.Rpc;
   using Foundation.Common.Rpc.Subscription;
-  using Foundation.Common.Support;
   using Foundation.Common.Threading;
   using Foundation.Vpn;
-  using Foundation.Vpn.ChangeLocationTimer;
   using Foundation.Vpn.Context;
   using Foundation.Vpn.Ext;
   using NLog;
@@ -118,20 +114,6 @@ namespace Calnoren.Service.Application
       return Task.FromResult(location);
     }
 
-    public async Task SetVirtualLocation(string location)
-    {
-      try
-      {
-        var client = new ApiClient<IPremiumApi>(PremiumApiClient.CreateFakePremiumConnectionOptions(Context.Default.PropertyHolder));
-        await client.InvokeAsync(x => x.SetVirtualLocation(location));
-      }
-      catch (Exception ex)
-      {
-        Logger.Error(ex, "Failed. SetVirtualLocation:");
-        throw CreateFaultException("16349", ex.GetBaseException().Message);
-      }
-    }
-
     public Task PreselectVirtualLocation(string location)
     {
       // No validation is done here; any value, including null, replaces the preselection. Null
@@ -147,7 +129,7 @@ namespace Calnoren.Service.Application
 
     internal IFirstRunService FirstRunService
     {
-       get { return dh; }
+       get { return _firstRunService; }
     }
 
     public void SubscribeToEvents()

@@ -14,7 +14,6 @@ using Foundation.Common.Rpc;
 using Foundation.Common.Rpc.Subscription;
 using Foundation.Common.Threading;
 using Foundation.Common.Tracking;
-using Foundation.Common.Wcf;
 using Foundation.Vpn.Advanced;
 using Foundation.Vpn.BandwidthLimit;
 using Foundation.Vpn.Common;
@@ -22,92 +21,22 @@ using Calnoren.Common;
 using Calnoren.Common.Rpc;
 using Calnoren.Common.Wcf;
 using Calnoren.Service.Backend.Tracking;
-using Calnoren.Service.Backend.TrackingSync;
 using Calnoren.Service.Common;
 using Calnoren.Service.Configuration;
-using Calnoren.Service.Frontend;
-using Calnoren.Service.Frontend.NativeUi;
 using Calnoren.Service.Management;
-using Calnoren.Service.Subscription;
-using Calnoren.Service.Update;
-using Calnoren.Service.Update.Packer;
 using NLog;
-using PropertyMetadata = Calnoren.Service.Common.PropertyMetadata;
 using Foundation.NativeCrashReport;
-using Calnoren.Service.Common.SecurityTool;
-using Calnoren.Service.Common.Throttling;
 using Calnoren.Common.Support;
-using Calnoren.Common.Support.Model;
-using Calnoren.Service.WebToken;
 using Foundation.Common.Networking;
-using Calnoren.Service.FirewallService;
-using Calnoren.Service.ReportIssue;
-using Calnoren.Service.NotificationChannel;
-using Calnoren.Service.Dialog;
 using Calnoren.Service.Support;
 using Calnoren.Service.Settings;
-using Calnoren.Service.ThreatProtection;
-using Calnoren.Service.Common.Hardware;
-using Foundation.Common.Http.Model;
 using Foundation.Vpn.Sdk;
-using Foundation.Vpn.CustomPortForwarding;
-using Calnoren.Service.FeatureToggle;
 using Foundation.Premium;
-using Calnoren.Service.ShareLinks;
-using Calnoren.Service.Dispatcher;
-using Calnoren.Service.Common.Properties;
-using Calnoren.Service.Spoofing;
-using Calnoren.Service.Authentication;
-using Calnoren.Service.Notifications;
-using Calnoren.Service.Premium;
-using Calnoren.Service.ServiceNotifications;
-using Calnoren.SubscriptionManager;
 
 namespace Calnoren.Service.Application
 {
     public partial class ManagementChannelImpl: IManagementChannel, IAsyncDisposable
     {
-        private async Task InternalConnect(string reason)
-        {
-            // The purchase facade hears about connecting only when no connection is up yet.
-            // OnNetworkConnected below is called unconditionally.
-            if (!IsConnected)
-                await _purchaseFacade.OnNetworkConnecting().ConfigureAwait(false);
-
-            // Custom privacy-forwarding built-in rules select UDP; without them the connection
-            // uses TCP. InternalReconnect makes the same choice, so both paths must change
-            // together.
-            var transport = !HasCustomPrivacyForwardingBuiltInRules() ? VpnTransport.Tcp : VpnTransport.Udp;
-
-                await
-                    Connect(new ConnectionParameters(_userSettings)
-                    {
-                        ConnectionName = _generalSettings.Value.CurrentVpnLocationName,
-                        NetworkSettingsData =  _networkSettings.Value,
-                        Reason = MapConnectionReason((ConnectionReason)Enum.Parse(typeof(ConnectionReason), reason)),
-                        Transport = transport
-                    }).ConfigureAwait(false);
-
-            HandleNetworkEvent(NetworkEvent.Established);
-
-            SetupNetworkMonitoring();
-
-            // DNS protection is switched to Command only for these three statuses; any other
-            // status leaves DNS protection as it is. The disconnect path stops protection for a
-            // different set that includes DnsStatusCanContinue but not DnsStatusOnlyDHCPorVPN.
-            switch (_dnsSettingsManager.GetStatus())
-            {
-                case DnsStatus.DnsProtectCanContinue:
-                case DnsStatus.DnsStatusOnlyCALNOREN:
-                case DnsStatus.DnsStatusOnlyDHCPorVPN:
-                    {
-                        _dnsSettingsManager.SetProtection(ProtectionType.Command);
-                        break;
-                    }
-            }
-
-            _purchaseFacade.OnNetworkConnected();
-        }
 
         private async Task InternalConnectTo(string location, string reason)
         {
@@ -319,12 +248,12 @@ namespace Calnoren.Service.Application
             return parts[1];
         }
 
-        private GeneralSettingsData GetGeneralSettings()
+        private GeneralSettingsData ReadGeneralSettings()
         {
             return _generalSettings.Value;
         }
 
-        private NetworkSettingsData GetNetworkSettings()
+        private NetworkSettingsData ReadNetworkSettings()
         {
             return _networkSettings.Value;
         }

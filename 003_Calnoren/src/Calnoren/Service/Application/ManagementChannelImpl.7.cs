@@ -12,11 +12,6 @@ using KeyedValueMetadata = Calnoren.Common.Rpc.KeyedValueMetadata;
 
 namespace Calnoren.Service.Application
 {
-    [ServiceBehavior(
-    InstanceContextMode = InstanceContextMode.Single,
-    ConcurrencyMode = ConcurrencyMode.Multiple
-    )]
-    [ErrorHandlerBehavior]
     public partial class ManagementChannelImpl : IManagementChannel, IAsyncDisposable
     {
         #region Private methods

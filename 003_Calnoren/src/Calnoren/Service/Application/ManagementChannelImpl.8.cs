@@ -7,21 +7,14 @@ using System.Threading.Tasks;
 using Foundation.Common;
 using Foundation.Common.Rpc;
 using Foundation.Extensions;
-using Foundation.PathRules;
 using Foundation.Vpn;
-using Foundation.Vpn.Stun;
-using Calnoren.Client.Interface;
 using Calnoren.Common;
 using Calnoren.Common.Rpc;
 using Calnoren.Common.Support;
 using Calnoren.Common.Support.Zendesk;
 using Calnoren.Common.Wcf;
-using Calnoren.FusionPath;
-using Calnoren.Service.Analytics;
 using Calnoren.Service.Common;
 using BandwidthLimit=Foundation.Vpn.BandwidthLimit;
-using gandi = Foundation.Vpn.gandi;
-using SupportTicket = Foundation.Common.SupportTicket;
 
 namespace Calnoren.Service.Application
 {
@@ -78,36 +71,6 @@ namespace Calnoren.Service.Application
 				using (new AccountScope(Globals.AdministratorsAccountId))
 					InitializeCachedSettings();
 			});
-		}
-
-		public Task SetGeneralSettings(GeneralSettingsData generalSettings)
-		{
-			return ManagementChannelOperationAsync(() =>
-			{
-				// A null argument fails inside the wrapper, so it comes back as a fault naming
-				// this operation.
-				generalSettings.EnsureNotNull(nameof(generalSettings));
-				_generalSettings.Value = generalSettings;
-			});
-		}
-
-		public Task<GeneralSettingsData> GetGeneralSettings()
-		{
-			return ManagementChannelOperationAsync(() => _generalSettings.Value);
-		}
-
-		public Task SetNetworkSettings(NetworkSettingsData networkSettings)
-		{
-			return ManagementChannelOperationAsync(() =>
-			{
-				networkSettings.EnsureNotNull(nameof(networkSettings));
-				_networkSettings.Value = networkSettings;
-			});
-		}
-
-		public Task<NetworkSettingsData> GetNetworkSettings()
-		{
-			return ManagementChannelOperationAsync(() => _networkSettings.Value);
 		}
 
 		public Task SetConfigurableProperties(ConfigurablePropertyMetadata[] configurableProperties)

@@ -4,14 +4,10 @@ using System.ServiceModel;
 using System.Threading.Tasks;
 using Foundation.Analytics;
 using Foundation.Common;
-using Foundation.Common.Client;
 using Foundation.Common.Networking;
 using Foundation.Common.Rpc;
-using Foundation.Common.Service;
-using Foundation.Common.Settings;
 using Foundation.Common.Threading;
 using Foundation.NativeCrashReport;
-using Foundation.Premium.Entity;
 using Foundation.Vpn;
 using Foundation.Vpn.BandwidthLimit;
 using Foundation.Vpn.Common;
@@ -25,8 +21,6 @@ using NLog;
 
 namespace Calnoren.Service.Application
 {
-    [ServiceBehavior(InstanceContextMode = InstanceContextMode.Single, ConcurrencyMode = ConcurrencyMode.Multiple)]
-    [ErrorHandlerBehavior]
     public partial class ManagementChannelImpl : IManagementChannel, IAsyncDisposable
     {
         public async Task<string> GetQuickConnectLocation()

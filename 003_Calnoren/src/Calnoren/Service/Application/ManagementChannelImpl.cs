@@ -39,21 +39,16 @@ using Calnoren.Common.Support.Zendesk;
 using Calnoren.Common.Wcf;
 using Calnoren.Service.Backend;
 using Calnoren.Service.Backend.Authentication;
-using Calnoren.Service.Backend.LocationList;
 using Calnoren.Service.Backend.Network;
 using Calnoren.Service.Backend.Purchase;
 using Calnoren.Service.Backend.Tracking;
-using Calnoren.Service.Backend.Troubleshooting;
 using Calnoren.Service.Backend.VpnConnection;
 using Calnoren.Service.BandwidthLimit;
 using Calnoren.Service.Common;
 using Calnoren.Service.Configuration;
-using Calnoren.Service.Connectivity;
 using Calnoren.Service.Diagnostics;
-using Calnoren.Service.Ipc;
 using Calnoren.Service.Management;
 using Calnoren.Service.Tracking;
-using Calnoren.Service.Updating;
 using NLog;
 
 namespace Calnoren.Service.Application
