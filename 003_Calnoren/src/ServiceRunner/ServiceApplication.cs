@@ -32,7 +32,7 @@ internal sealed class ServiceApplication
    /// Close budget passed to the host; when closing does not finish in time, HostClose catches the
    /// TimeoutException and aborts the host.
    /// </summary>
-   private static readonly TimeSpan CloseTimeout = TimeSpan.FromMilliseconds(5);
+   private static readonly TimeSpan CloseTimeout = TimeSpan.FromSeconds(5);
    [MethodImpl(MethodImplOptions.NoInlining)]
    public void Bootstrap()
    {

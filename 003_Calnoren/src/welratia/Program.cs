@@ -174,7 +174,7 @@ namespace welratia
 
             protected override void OnStop()
             {
-                s_Logger.Trace(nameof(OnStop), VariableNames.ServiceManagerStopsExecution);
+                s_Logger.Trace("{0}: {1}", nameof(OnStop), VariableNames.ServiceManagerStopsExecution);
                 // Stop and shutdown share one path so that system shutdown gets the same timed
                 // stop as a manual stop.
                 StopAsync().GetAwaiter().GetResult();
@@ -182,7 +182,7 @@ namespace welratia
 
             protected override void OnShutdown()
             {
-                s_Logger.Trace(nameof(OnShutdown), VariableNames.ServiceManagerShutsDown);
+                s_Logger.Trace("{0}: {1}", nameof(OnShutdown), VariableNames.ServiceManagerShutsDown);
                 StopAsync().GetAwaiter().GetResult();
             }
 
