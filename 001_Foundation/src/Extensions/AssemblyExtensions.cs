@@ -1,3 +1,4 @@
+using System;
 using System.Reflection;
 
 namespace Foundation.Extensions
@@ -11,6 +12,24 @@ namespace Foundation.Extensions
 		{
 			var product = assembly.GetCustomAttribute<AssemblyProductAttribute>();
 			return string.IsNullOrEmpty(product?.Product) ? assembly.GetName().Name : product.Product;
+		}
+
+		/// <summary>
+		/// The numeric part of the informational version, or the assembly version when it has none.
+		/// </summary>
+		public static Version GetProductVersion(this Assembly assembly)
+		{
+			var release = assembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion ?? string.Empty;
+			return Version.TryParse(release.Split('-', '+')[0], out var version) ? version : assembly.GetName().Version;
+		}
+
+		/// <summary>
+		/// The informational version (the release as built), or the assembly version when it has none.
+		/// </summary>
+		public static string GetProductRelease(this Assembly assembly)
+		{
+			var release = assembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion;
+			return string.IsNullOrEmpty(release) ? assembly.GetName().Version.ToString() : release;
 		}
 	}
 }

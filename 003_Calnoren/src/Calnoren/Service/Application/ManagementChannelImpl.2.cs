@@ -100,6 +100,8 @@ namespace Calnoren.Service.Application
                     _registryDataContainer.CreateSecureValuable(
                             nameof(ManagementChannelImpl) + "." + nameof(NetworkSettings),
                             new NetworkSettingsData());
+            EFHAFLIHDJBHGJNDDOEFFJELAJDENGLPFBPM.Default.GeneralSettings = _generalSettings;
+            EFHAFLIHDJBHGJNDDOEFFJELAJDENGLPFBPM.Default.NetworkSettings = _networkSettings;
 
             _subscriptionProvider =
                     _registryDataContainer.CreateValuable(
@@ -145,10 +147,10 @@ namespace Calnoren.Service.Application
                         .RegisterValueProvider(nameof(ManagementChannelImpl) + "." + nameof(ConfigProvider), _configProvider)
                         .RegisterValueProvider(SubscriptionProviderKind, _subscriptionProvider)
                         .RegisterValueProvider(nameof(ManagementChannelImpl) + "." + nameof(TrafficStatisticsProvider), _trafficStatisticsProvider)
-                        .RegisterValueProvider(nameof(ManagementChannelImpl) + "." + nameof(VirtualLocation), _virtualLocation)
+                        .RegisterValueProvider(nameof(VirtualLocation), _virtualLocation)
                         .RegisterValueProvider(GeneralSettingsKind, _generalSettings)
                         .RegisterValueProvider(NetworkSettingsKind, _networkSettings)
-                        .RegisterValueProvider(nameof(ManagementChannelImpl) + "." + nameof(WasConnected), _wasConnected)
+                        .RegisterValueProvider(nameof(WasConnected), _wasConnected)
                         .RegisterValueProvider(nameof(ManagementChannelImpl) + "." + nameof(QuickLocations), _quickLocations)
                         .RegisterValueProvider(nameof(ManagementChannelImpl) + "." + nameof(WasSurveyMonkeyCompleted), _wasSurveyMonkeyCompleted)
                         .RegisterValueProvider(TimeZoneKind, _timeZone)
@@ -253,14 +255,14 @@ namespace Calnoren.Service.Application
                                     Diagnostics.VpnConnectingDiagnosticsResult,
                                     Diagnostics.EmptyRequest>(
                                     nameof(DispatcherKind.TestVpnConnecting),
-                                    Diagnostics.TestVpnConnection);
+                                    Diagnostics.TestVpnConnecting);
 
                             registrar.RegisterCallback<
                                     Diagnostics.VpnConnectedDiagnosticsResult,
                                     Diagnostics.VpnConnectedDiagnosticsResult,
                                     Diagnostics.EmptyRequest>(
                                     nameof(DispatcherKind.TestVpnConnected),
-                                    Diagnostics.TestVpnConnection);
+                                    Diagnostics.TestVpnConnected);
                         }))
                         .AddToRegistry(ServiceModule.Create(ConfigureModule3))
                         .AddToRegistry(ServiceModule.Create(ConfigureModule4))
@@ -284,6 +286,7 @@ namespace Calnoren.Service.Application
                     InitializeConnectionService(_serviceRegistry);
             _serviceDiscoverer =
                     _serviceRegistry.GetInstance<IServiceDiscoverer>();
+            _locationsProvider = new LocationsProvider(_serviceDiscoverer);
             _networkChangeManager =
                     _serviceRegistry.GetInstance<INetworkChangeManager>();
             _networkChangeManager.NetworkChanged +=
@@ -299,6 +302,7 @@ namespace Calnoren.Service.Application
             InitializeNotificationChannel(_serviceRegistry);
             _userSettingsManager =
                     new Calnoren.Service.Configuration.UserSettingsManager();
+            _userSettings = _userSettingsManager.Current;
             _serviceStateAggregator =
                     _serviceRegistry.GetInstance<IServiceStateAggregatorInternal>();
             _serviceRegistry.GetInstance<ILoggerConfiguration>();
@@ -320,6 +324,7 @@ namespace Calnoren.Service.Application
                     _serviceRegistry.GetInstance<IGracefulChecker>();
             _firstRunService =
                 _serviceRegistry.GetInstance<IFirstRunService>();
+            _accountFacade = new AccountFacade(_firstRunService);
             TrackAppStartEvent();
 
             _globalPropertiesEventBuilder =
@@ -329,6 +334,7 @@ namespace Calnoren.Service.Application
 
             _authenticationService = _serviceRegistry.GetInstance<
                     Service.Backend.Authentication.IAuthenticationService>();
+            _authenticationService = new CredentialKeepingAuthenticationService(_authenticationService, _userSettings);
 
             _purchaseFacade = _backendFactory.CreatePurchaseFacade();
 
@@ -337,6 +343,7 @@ namespace Calnoren.Service.Application
 
             _bandwidthService =
                     InitializeBandwidthService(_serviceRegistry);
+            _bandwidthService.TrafficStatisticsChanged += KeepUsersTrafficStatistics;
 
             _networkInformationService = _serviceRegistry.GetInstance<IIPAddressService>();
 
@@ -397,6 +404,10 @@ namespace Calnoren.Service.Application
             _networkChangePropertiesProvider = _serviceRegistry.GetInstance<INetworkChangePropertiesProvider>();
 
             _latencyService = _serviceRegistry.GetInstance<ILatencyService>();
+            _dnsSettingsManager = _serviceRegistry.GetInstance<Foundation.Vpn.Advanced.IDnsSettingsManager>();
+            _certificatePolicyProvider = new Foundation.Vpn.Security.CertificatePolicyProvider();
+            _helpContentLocationQueryStrategy = new HelpContentLocationQueryStrategy(_serviceRegistry.GetInstance<ConnectionOptions>());
+            _eventMessageBroker = new EventMessageBroker(_eventsBroadcaster, _subscriptionProvider);
 
             RunUpdate(_serviceRegistry);
 
