@@ -54,7 +54,8 @@ namespace Foundation.Update
             var updateFile = new FileInfo(updateFilePath);
             if (updateFile.Exists)
             {
-                var currentUser = WindowsIdentity.GetCurrent().User;
+                // Only Windows has the deny rule to lift (Mono implements neither WindowsIdentity.User nor file ACLs).
+                var currentUser = Environment.OSVersion.Platform == PlatformID.Win32NT ? WindowsIdentity.GetCurrent().User : null;
                 if (currentUser != null)
                 {
                     var fileSecurity = File.GetAccessControl(updateFilePath);

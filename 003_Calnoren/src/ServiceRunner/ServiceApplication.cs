@@ -37,6 +37,8 @@ internal sealed class ServiceApplication
    public void Bootstrap()
    {
       Logger.Trace(MGKBCNCGJBMBMCNDCPFDAIBGIANPOKNBJNPP.PMGHKJMFFJJOGAGDICELDLBMPBALANDDKCGB.COMJHLHHFNNLPOCNJJOBOJAAAOIIPJOFPCBF(248));
+      // Before Start builds the channel, whose registry initializes the tracking that sends what this keeps.
+      Srv.Infrastructure.ExceptionTrackingControls.SetupEarlyTracking();
    }
    public Task Exited
    {

@@ -201,8 +201,9 @@ namespace welratia
             private async ValueTask StopAsync()
             {
                 // Asks the Service Control Manager for the same 10 seconds the stop is allowed, so
-                // a slow stop is not treated as hung before the timeout fires.
-                RequestAdditionalTime((int)ExitedTimeout.TotalMilliseconds);
+                // a slow stop is not treated as hung before the timeout fires. Mono's ServiceBase
+                // does not implement the request (mono-service waits for OnStop anyway).
+                try { RequestAdditionalTime((int)ExitedTimeout.TotalMilliseconds); } catch (NotImplementedException) { }
                 try
                 {
                     await Application.Stop(ExitedTimeout);

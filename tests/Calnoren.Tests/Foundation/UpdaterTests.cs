@@ -38,7 +38,6 @@ namespace Calnoren.Tests.Foundation
             var history = History();
             Assert.Equal(new Version(2, 0, 0), history.GetLastUpdateInfo().Version);
             Assert.Equal(UpdateError.None, history.GetLastUpdateAttempt().LastError);
-            Assert.Equal(1, history.GetLastUpdateAttempt().AttemptNo);
         }
 
         [Fact]

@@ -340,12 +340,13 @@ namespace Calnoren.Service.Application
             var e = args.Exception;
             if (e != null)
             {
-                // An aborted or terminated channel means that interface client has gone. Its
-                // target is dropped so later broadcasts stop failing on it. Other dispatch errors
+                // A channel that is gone (aborted, terminated; under Mono, disposed) means that interface client has gone. Its
+                // target is dropped so later broadcasts stop failing on it, and the client counts as disconnected. Other dispatch errors
                 // are only logged and the target stays.
-                if (e is CommunicationObjectAbortedException || e is ChannelTerminatedException)
+                if (e is CommunicationException || e is ObjectDisposedException)
                 {
                     _eventsBroadcaster.RemoveTarget(args.Source);
+                    OnClientDisconnected();
                     return;
                 }
                 Logger.Error(e, "跨进程广播事件异常");
