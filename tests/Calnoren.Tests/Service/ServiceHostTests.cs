@@ -70,36 +70,33 @@ namespace Calnoren.Tests.Service
             var app = new ServiceApplication();
             app.Bootstrap();
             await app.Start();
-            var events = new Events();
-            var factory = new DuplexChannelFactory<IClient>(new InstanceContext(events), new NetTcpBinding(SecurityMode.None),
-                ConfigurationManager.AppSettings["ManagementChannelAddress"]);
-            var client = factory.CreateChannel();
+            var events = new ChannelClient();
+            var client = events.Channel;
             try
             {
                 client.SubscribeToEvents();
                 client.InternalSignIn(new SignInInfo { Login = "resume", Password = "secret" });
                 client.SetVirtualLocation("us");
                 client.ConnectVpn(ConnectionReason.User);
-                Assert.True(await Eventually(() => events.Last == ConnectionState.Connected));
+                Assert.True(await Eventually(() => events.LastState == ConnectionState.Connected));
 
                 app.HandlePowerEvent(PowerBroadcastStatus.Suspend);
-                Assert.True(await Eventually(() => events.Last == ConnectionState.Disconnected));
+                Assert.True(await Eventually(() => events.LastState == ConnectionState.Disconnected));
                 app.HandlePowerEvent(PowerBroadcastStatus.ResumeAutomatic);
-                Assert.True(await Eventually(() => events.Last == ConnectionState.Connected));
+                Assert.True(await Eventually(() => events.LastState == ConnectionState.Connected));
                 ServiceRegistry.Instance.GetInstance<IVpnEngine>().GetRequestedLocation(out string location, out _, out _, out _);
                 Assert.Equal("us", location);
 
                 client.DisconnectVpn(ConnectionReason.User);
-                Assert.True(await Eventually(() => events.Last == ConnectionState.Disconnected));
+                Assert.True(await Eventually(() => events.LastState == ConnectionState.Disconnected));
                 app.HandlePowerEvent(PowerBroadcastStatus.Suspend);
                 app.HandlePowerEvent(PowerBroadcastStatus.ResumeAutomatic);
                 await Task.Delay(3000);
-                Assert.Equal(ConnectionState.Disconnected, events.Last);
+                Assert.Equal(ConnectionState.Disconnected, events.LastState);
             }
             finally
             {
-                ((ICommunicationObject)client).Abort();
-                factory.Abort();
+                events.Abort();
                 await app.Stop(TimeSpan.FromSeconds(10));
             }
         }
@@ -187,49 +184,6 @@ namespace Calnoren.Tests.Service
             }
 
             return condition();
-        }
-
-        [ServiceContract(Name = "IManagementChannel", CallbackContract = typeof(IManagementEvents))]
-        public interface IClient
-        {
-            [OperationContract]
-            void SubscribeToEvents();
-
-            [OperationContract]
-            SubscriptionStatus InternalSignIn(SignInInfo info);
-
-            [OperationContract]
-            void SetVirtualLocation(string location);
-
-            [OperationContract]
-            void ConnectVpn(ConnectionReason reason);
-
-            [OperationContract]
-            void DisconnectVpn(ConnectionReason reason);
-        }
-
-        [CallbackBehavior(UseSynchronizationContext = false)]
-        private sealed class Events : IManagementEvents
-        {
-            public ConnectionState? Last { get; private set; }
-
-            public void OnConnectionStateChanged(ConnectionState state) => Last = state;
-            public void OnNotification(NotificationMetadata notification) { }
-            public void OnMarketingMessage(MarketingMessage message) { }
-            public void OnVirtualLocationChanged(string location) { }
-            public void OnBandwidthEvent(BandwidthEvent bandwidthEvent) { }
-            public void OnBandwidthStatusChanged(BandwidthStatus status) { }
-            public void OnTrafficStatisticsChanged(UserTrafficStatistics[] statistics) { }
-            public void OnSpeedChanged(double speed) { }
-            public void OnBandwidthDataChanged(BandwidthData data) { }
-            public void OnSubscriptionChanged(SubscriptionStatus status) { }
-            public void OnDeviceHashChanged(string deviceHash) { }
-            public void OnTrialwareStatusChanged(TrialwareStatus status) { }
-            public void OnUpsellRequested(UpsellRequest request) { }
-            public void OnGdprPolicyAcceptedChanged(bool accepted) { }
-            public void OnNetworkChanged() { }
-            public void OnNetworkEvent(NetworkEventArgs args) { }
-            public void EnableIpCalnorenProtocol(bool enable) { }
         }
     }
 }

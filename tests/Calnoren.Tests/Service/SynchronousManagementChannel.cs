@@ -27,6 +27,9 @@ namespace Calnoren.Tests.Service
         SubscriptionStatus InternalSignOut();
 
         [OperationContract]
+        void SetVirtualLocation(string location);
+
+        [OperationContract]
         void ConnectVpn(ConnectionReason reason);
 
         [OperationContract]
@@ -55,12 +58,18 @@ namespace Calnoren.Tests.Service
 
         public ConcurrentQueue<string> Events { get; } = new ConcurrentQueue<string>();
 
+        public ConnectionState? LastState { get; private set; }
+
         /// <summary>
         /// Mono's Close() on a duplex client hangs.
         /// </summary>
         public void Abort() => ((ICommunicationObject)Channel).Abort();
 
-        public void OnConnectionStateChanged(ConnectionState state) => Events.Enqueue(state.ToString());
+        public void OnConnectionStateChanged(ConnectionState state)
+        {
+            LastState = state;
+            Events.Enqueue(state.ToString());
+        }
 
         public void OnNetworkEvent(NetworkEventArgs args) => Events.Enqueue("Network" + args.Event);
 
