@@ -11,6 +11,7 @@ using Calnoren.Service.Application;
 using Calnoren.Service.Backend.Network;
 using Calnoren.Service.Settings;
 using Calnoren.Service.Tracking;
+using Foundation.Common.Data;
 using Foundation.Common.Rpc.Subscription;
 using Foundation.Extensions;
 using Foundation.Vpn.Networking;
@@ -175,6 +176,44 @@ namespace Calnoren.Tests.Service
         }
 
         [Fact]
+        public async Task PaidOnlyOffersTheGracePeriodBannerForARunOutPackageAndNotForNone()
+        {
+            var store = new RegistryDataContainer("REGISTRY_ROOT_PATH").Open(nameof(ManagementChannelImpl));
+            store.TryWrite("VPN_PAID_ONLY", true);
+            try
+            {
+                await With(async c =>
+                {
+                    await Waiting(c);
+                    // A new account has no package, as TestApi/SetPremium with days = 0 leaves it.
+                    var login = NewName();
+                    await c.InternalSignIn(new SignInInfo { Login = login, Password = "secret" });
+                    Assert.DoesNotContain(UpsellRequest.GracePeriodBannerNotification, await Waiting(c));
+
+                    _backend.Post("TestApi/SetPremium", new JObject { ["login"] = login, ["days"] = -1 }.ToString());
+                    await c.QuerySubscription(true);
+                    Assert.Contains(UpsellRequest.GracePeriodBannerNotification, await Waiting(c));
+                    await c.InternalSignOut();
+                });
+            }
+            finally
+            {
+                store.TryWrite("VPN_PAID_ONLY", false);
+            }
+        }
+
+        [Fact]
+        public async Task ConnectToAnUnknownLocationFaultsAndKeepsTheLocation()
+        {
+            await With(async c =>
+            {
+                var kept = c.GetGeneralSettings().CurrentVpnLocationName;
+                await Assert.ThrowsAsync<FaultException<GenericOperationFault>>(() => c.ConnectVpnTo("nowhere", ConnectionReason.User));
+                Assert.Equal(kept, c.GetGeneralSettings().CurrentVpnLocationName);
+            });
+        }
+
+        [Fact]
         public async Task HeartbeatVersionDeviceHashAndServiceState()
         {
             await With(async c =>
@@ -327,6 +366,21 @@ namespace Calnoren.Tests.Service
             {
                 await channel.DisposeAsync();
             }
+        }
+
+        /// <summary>
+        /// Takes every upsell request that waits for the UI.
+        /// </summary>
+        private static async Task<UpsellRequest[]> Waiting(IManagementChannel channel)
+        {
+            var taken = new System.Collections.Generic.List<UpsellRequest>();
+            for (var request = await channel.GetUpsellRequest(); request != UpsellRequest.None; request = await channel.GetUpsellRequest())
+            {
+                taken.Add(request);
+                await channel.ConfirmUpsellRequest(request);
+            }
+
+            return taken.ToArray();
         }
 
         private static async Task Until(Func<bool> condition)

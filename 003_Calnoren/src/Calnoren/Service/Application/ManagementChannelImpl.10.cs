@@ -202,9 +202,7 @@ namespace Calnoren.Service.Application
 				{
 				Logger.Error( e, _errFunctionFailed, "QueryVpnPolicy" );
 				string message  = e.GetBaseException().Message;
-				// The fault is built from the format string rather than the operation name, unlike
-				// the Validate, Login and Logout handlers.
-				throw CreateFaultException( _errFunctionFailed, message );	
+				throw CreateFaultException( "QueryVpnPolicy", message );	
 				}
 			}
 		#endregion
@@ -225,7 +223,7 @@ namespace Calnoren.Service.Application
 				{
 				Logger.Error( e, _errFunctionFailed, "QueryTrialwareStatus" );
 				string message  = e.GetBaseException().Message;
-				throw CreateFaultException( _errFunctionFailed, message );
+				throw CreateFaultException( "QueryTrialwareStatus", message );
 				}
 			}
 		#endregion

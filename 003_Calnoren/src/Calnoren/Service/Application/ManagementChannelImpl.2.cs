@@ -399,6 +399,7 @@ namespace Calnoren.Service.Application
             _appConfigService.TrialwareStatusChanged += HandleTrialwareStatusChanged;
 
             _languageCodeIso2.ValueChanged += HandleLanguageCodeIso2Changed;
+            _generalSettings.ValueChanged += OnGeneralSettingsGeneralSettingsChanged;
 
             _networkDiscoveryManager = _serviceRegistry.GetInstance<INetworkDiscoveryManager>();
             _networkChangePropertiesProvider = _serviceRegistry.GetInstance<INetworkChangePropertiesProvider>();

@@ -41,6 +41,8 @@ namespace Calnoren.Service.Application
         private async Task InternalConnectTo(string location, string reason)
         {
             var network = _locationsProvider.FindNetworkForLocation(location);
+            if (network == null)
+                throw new InvalidOperationException(Msg.CannotDetectNetworkForLocation);
 
             // The handler is detached while the location is written, so this change does not
             // invalidate the subscription configuration. It is then re-attached. If SetValue
@@ -348,13 +350,13 @@ namespace Calnoren.Service.Application
             }
             else
             {
-                // The grace-period banner is requested unless some package is both expiring soon
-                // and has a login grace period activated. An empty package list therefore requests
-                // the banner.
+                // The grace-period banner is requested when some package is both expiring soon
+                // and has a login grace period activated. An empty package list therefore does not
+                // request the banner.
                 var loginGracePeriodActivationStatus = subscriptionValue.Packages.Where(EndGracePeriodExpiringSoon)
                                                                         .Any(LoginGracePeriodActivated);
 
-                if (!loginGracePeriodActivationStatus)
+                if (loginGracePeriodActivationStatus)
                 {
                     Logger.Trace(Msg.LoginGracePeriodActivatedSoRequestBannerUpsell);
                     _upsellRequestsManager.TryRequestUpsell(UpsellRequest.GracePeriodBannerNotification);

@@ -211,13 +211,13 @@ namespace Calnoren.Service.Application
             // warning. They are not counted as failures, so they are not kept for retry.
             if (!obj.TryGetValue(MessageTitles.EventName, out nameObj))
             {
-                Logger.Warn("Missing event name.", jsonString);
+                Logger.Warn("Missing event name: {0}", jsonString);
                 return;
             }
             var name = nameObj as string;
             if (string.IsNullOrEmpty(name))
             {
-                Logger.Warn("Invalid event name.", jsonString);
+                Logger.Warn("Invalid event name: {0}", jsonString);
                 return;
             }
             object props;
