@@ -61,7 +61,9 @@ namespace Foundation.Update
         /// <param name="context"><see cref="StreamingContext"/>.</param>
         protected UpdateException(SerializationInfo info, StreamingContext context)
             : base(info, context)
-        { }
+        {
+            _error = (UpdateError)info.GetValue("Error", typeof(UpdateError));
+        }
 
         /// <summary>
         /// Gets the error code force by the updater service.

@@ -60,6 +60,10 @@ namespace Notifications
                     {
                         Logger.Error(ex, MGKBCNCGJBMBMCNDCPFDAIBGIANPOKNBJNPP.PMGHKJMFFJJOGAGDICELDLBMPBALANDDKCGB.COMJHLHHFNNLPOCNJJOBOJAAAOIIPJOFPCBF(0x1734));
                     }
+                    finally
+                    {
+                        process.Dispose();
+                    }
                 }
             }
         }
@@ -98,12 +102,8 @@ namespace Notifications
                 installDirectory,
                 MGKBCNCGJBMBMCNDCPFDAIBGIANPOKNBJNPP.PMGHKJMFFJJOGAGDICELDLBMPBALANDDKCGB.COMJHLHHFNNLPOCNJJOBOJAAAOIIPJOFPCBF(0x17CE)
             );
-            // The helper's own path comes first, then the joined args. Each arg is wrapped in the
-            // same string that precedes the path.
-            string arguments = MGKBCNCGJBMBMCNDCPFDAIBGIANPOKNBJNPP.PMGHKJMFFJJOGAGDICELDLBMPBALANDDKCGB.COMJHLHHFNNLPOCNJJOBOJAAAOIIPJOFPCBF(0x17E4)
-                + fileName
-                + MGKBCNCGJBMBMCNDCPFDAIBGIANPOKNBJNPP.PMGHKJMFFJJOGAGDICELDLBMPBALANDDKCGB.COMJHLHHFNNLPOCNJJOBOJAAAOIIPJOFPCBF(0x17EA)
-                + string.Join(
+            // Each arg is wrapped in the same string that precedes the path.
+            string helperArguments = string.Join(
                     MGKBCNCGJBMBMCNDCPFDAIBGIANPOKNBJNPP.PMGHKJMFFJJOGAGDICELDLBMPBALANDDKCGB.COMJHLHHFNNLPOCNJJOBOJAAAOIIPJOFPCBF(0x17F2),
                     args.Select(
                         arg => MGKBCNCGJBMBMCNDCPFDAIBGIANPOKNBJNPP.PMGHKJMFFJJOGAGDICELDLBMPBALANDDKCGB.COMJHLHHFNNLPOCNJJOBOJAAAOIIPJOFPCBF(0x17E4)
@@ -111,6 +111,12 @@ namespace Notifications
                             + MGKBCNCGJBMBMCNDCPFDAIBGIANPOKNBJNPP.PMGHKJMFFJJOGAGDICELDLBMPBALANDDKCGB.COMJHLHHFNNLPOCNJJOBOJAAAOIIPJOFPCBF(0x17E4)
                     )
                 );
+            // A start in the user's session takes a whole command line: the helper's own path
+            // comes first, then the joined args.
+            string arguments = MGKBCNCGJBMBMCNDCPFDAIBGIANPOKNBJNPP.PMGHKJMFFJJOGAGDICELDLBMPBALANDDKCGB.COMJHLHHFNNLPOCNJJOBOJAAAOIIPJOFPCBF(0x17E4)
+                + fileName
+                + MGKBCNCGJBMBMCNDCPFDAIBGIANPOKNBJNPP.PMGHKJMFFJJOGAGDICELDLBMPBALANDDKCGB.COMJHLHHFNNLPOCNJJOBOJAAAOIIPJOFPCBF(0x17EA)
+                + helperArguments;
             Logger.Debug(
                 MGKBCNCGJBMBMCNDCPFDAIBGIANPOKNBJNPP.PMGHKJMFFJJOGAGDICELDLBMPBALANDDKCGB.COMJHLHHFNNLPOCNJJOBOJAAAOIIPJOFPCBF(0x17F8),
                 fileName,
@@ -124,11 +130,11 @@ namespace Notifications
                 if (Environment.UserInteractive)
                 {
                     Process.Start(
-                        new ProcessStartInfo(fileName, arguments)
+                        new ProcessStartInfo(fileName, helperArguments)
                         {
                             UseShellExecute = false
                         }
-                    );
+                    )?.Dispose();
                 }
                 else
                 {

@@ -71,7 +71,7 @@ namespace Calnoren.Tests.Foundation
         }
 
         [Fact]
-        public async Task RunUpdateRecordsNonZeroExitCode()
+        public async Task RunUpdateRecordsNonZeroExitCodeAndKeepsASuccessfulRun()
         {
             using (var configurator = Configure(Offer(new Version(2, 0, 0), MakeInstaller("exit 3"))))
             {
@@ -86,6 +86,17 @@ namespace Calnoren.Tests.Foundation
                 Assert.Equal(UpdateError.InvalidUpdateFileExitCode, attempt.LastError);
                 Assert.Equal(2, attempt.AttemptNo);
                 Assert.False(File.Exists(configurator.Config.UpdateFilePath));
+            }
+
+            using (var configurator = Configure(Offer(new Version(3, 0, 0), MakeInstaller("exit 0"))))
+            {
+                Assert.Equal(CheckUpdateResult.UpdateFileReady, await configurator.Updater.CheckForUpdate(CancellationToken.None));
+                MakeExecutable(configurator.Config.UpdateFilePath);
+
+                await configurator.Updater.RunUpdate();
+
+                Assert.Equal(UpdateError.None, History().GetLastUpdateAttempt().LastError);
+                Assert.True(File.Exists(configurator.Config.UpdateFilePath));
             }
         }
 

@@ -519,8 +519,7 @@ namespace Calnoren.Service.Application
           {
             Logger.Trace("{0}: {1} (key: '{2}')", Identification.TargetMethodName(), QueryStatesServiceKeysHelper.ToString(key), key);
 
-            // The null-conditional chain can yield null; the int cast below then throws, and
-            // SafeInvoke handles it.
+            // The null-conditional chain can yield null; the status is then reported as null.
             var connectionStatus = propertyHolder.Get<IStatus>().Endpoints?.ConnectionPath?.State;
 
             // connectionPath is dereferenced without a null check, so a missing NetworkInformation
@@ -534,7 +533,7 @@ namespace Calnoren.Service.Application
               Key = key,
               Metadata = new Dictionary<string, string>()
               {
-                { ConnectionStatusKeyNames.StatusName, ((int)connectionStatus).ToString() },
+                { ConnectionStatusKeyNames.StatusName, ((int?)connectionStatus)?.ToString() },
                 { ConnectionStatusKeyNames.UserIdName, connectionPath.UserId },
                 { ConnectionStatusKeyNames.ExternalIPName, connectionPath.ExternalIp },
                 { ConnectionStatusKeyNames.UploadName, "32" },

@@ -57,9 +57,10 @@ namespace Calnoren.Service.Configuration
             // resolve the same path.
             var businessRoot = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
             Logger.Trace("{0} = {1}", nameof(businessRoot), businessRoot);
-            // Only builds the path; nothing here creates the folder despite the method name.
-            // Example: key "Logs" gives <CommonAppData>\<DisplayName>\Logs.
+            // Creates the folder when it is missing. Example: key "Logs" gives
+            // <CommonAppData>\<DisplayName>\Logs.
             var pathname = Path.Combine(businessRoot, Product.DisplayName, key);
+            Directory.CreateDirectory(pathname);
             return pathname;
         }
 
