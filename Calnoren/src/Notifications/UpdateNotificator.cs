@@ -5,6 +5,8 @@ using System.Linq;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
+using Calnoren;
+using Foundation.Common;
 using Foundation.Common.Process;
 using Foundation.Common.Threading;
 using Foundation.Update;
@@ -24,7 +26,7 @@ namespace Notifications
 
         static UpdateNotificator()
         {
-            AFADBNNFGIEMJAKJOKMJKAPFINHAKFPMJDMH.GILDHMPEPAMPHDJCMAAJNJHADJEFCPMEHEPD.LGKLJBGFDFCIJHLLMLDHJKFELAFEGLLDFLOC();
+            RuntimeHelper.Initialize();
             Logger = LogManager.GetCurrentClassLogger();
         }
 
@@ -33,8 +35,8 @@ namespace Notifications
             IProductInstance productInstance
         )
         {
-            AFADBNNFGIEMJAKJOKMJKAPFINHAKFPMJDMH.GILDHMPEPAMPHDJCMAAJNJHADJEFCPMEHEPD.LGKLJBGFDFCIJHLLMLDHJKFELAFEGLLDFLOC();
-            _productInstance = PNGGACGHMLCJJDCEILGAOMAIKCLOLCBLHDFF.JAHMFCBCGAMDLCNANBNMKCPFBGBNFHNKEJLI.LHPGIMFIOKCHCNMICGNGMBJGLFNAGINEJFIG(productInstance, MGKBCNCGJBMBMCNDCPFDAIBGIANPOKNBJNPP.PMGHKJMFFJJOGAGDICELDLBMPBALANDDKCGB.COMJHLHHFNNLPOCNJJOBOJAAAOIIPJOFPCBF(0x2AA));
+            RuntimeHelper.Initialize();
+            _productInstance = Guard.NotNull(productInstance, ProtectedStrings.Get(0x2AA));
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -42,8 +44,8 @@ namespace Notifications
         {
             foreach (string name in new[]
             {
-                MGKBCNCGJBMBMCNDCPFDAIBGIANPOKNBJNPP.PMGHKJMFFJJOGAGDICELDLBMPBALANDDKCGB.COMJHLHHFNNLPOCNJJOBOJAAAOIIPJOFPCBF(0x16F8),
-                MGKBCNCGJBMBMCNDCPFDAIBGIANPOKNBJNPP.PMGHKJMFFJJOGAGDICELDLBMPBALANDDKCGB.COMJHLHHFNNLPOCNJJOBOJAAAOIIPJOFPCBF(0x171A)
+                ProtectedStrings.Get(0x16F8),
+                ProtectedStrings.Get(0x171A)
             })
             {
                 // GetProcessesByName expects a name without an extension. It matches every process
@@ -58,7 +60,7 @@ namespace Notifications
                     }
                     catch (Exception ex)
                     {
-                        Logger.Error(ex, MGKBCNCGJBMBMCNDCPFDAIBGIANPOKNBJNPP.PMGHKJMFFJJOGAGDICELDLBMPBALANDDKCGB.COMJHLHHFNNLPOCNJJOBOJAAAOIIPJOFPCBF(0x1734));
+                        Logger.Error(ex, ProtectedStrings.Get(0x1734));
                     }
                     finally
                     {
@@ -79,7 +81,7 @@ namespace Notifications
             => Path.Combine(
                 Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
                 productName,
-                MGKBCNCGJBMBMCNDCPFDAIBGIANPOKNBJNPP.PMGHKJMFFJJOGAGDICELDLBMPBALANDDKCGB.COMJHLHHFNNLPOCNJJOBOJAAAOIIPJOFPCBF(0x176E)
+                ProtectedStrings.Get(0x176E)
             );
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -96,29 +98,29 @@ namespace Notifications
             // be built then.
             if (installDirectory == null)
             {
-                throw new InvalidOperationException(MGKBCNCGJBMBMCNDCPFDAIBGIANPOKNBJNPP.PMGHKJMFFJJOGAGDICELDLBMPBALANDDKCGB.COMJHLHHFNNLPOCNJJOBOJAAAOIIPJOFPCBF(0x1780));
+                throw new InvalidOperationException(ProtectedStrings.Get(0x1780));
             }
             string fileName = Path.Combine(
                 installDirectory,
-                MGKBCNCGJBMBMCNDCPFDAIBGIANPOKNBJNPP.PMGHKJMFFJJOGAGDICELDLBMPBALANDDKCGB.COMJHLHHFNNLPOCNJJOBOJAAAOIIPJOFPCBF(0x17CE)
+                ProtectedStrings.Get(0x17CE)
             );
             // Each arg is wrapped in the same string that precedes the path.
             string helperArguments = string.Join(
-                    MGKBCNCGJBMBMCNDCPFDAIBGIANPOKNBJNPP.PMGHKJMFFJJOGAGDICELDLBMPBALANDDKCGB.COMJHLHHFNNLPOCNJJOBOJAAAOIIPJOFPCBF(0x17F2),
+                    ProtectedStrings.Get(0x17F2),
                     args.Select(
-                        arg => MGKBCNCGJBMBMCNDCPFDAIBGIANPOKNBJNPP.PMGHKJMFFJJOGAGDICELDLBMPBALANDDKCGB.COMJHLHHFNNLPOCNJJOBOJAAAOIIPJOFPCBF(0x17E4)
+                        arg => ProtectedStrings.Get(0x17E4)
                             + arg
-                            + MGKBCNCGJBMBMCNDCPFDAIBGIANPOKNBJNPP.PMGHKJMFFJJOGAGDICELDLBMPBALANDDKCGB.COMJHLHHFNNLPOCNJJOBOJAAAOIIPJOFPCBF(0x17E4)
+                            + ProtectedStrings.Get(0x17E4)
                     )
                 );
             // A start in the user's session takes a whole command line: the helper's own path
             // comes first, then the joined args.
-            string arguments = MGKBCNCGJBMBMCNDCPFDAIBGIANPOKNBJNPP.PMGHKJMFFJJOGAGDICELDLBMPBALANDDKCGB.COMJHLHHFNNLPOCNJJOBOJAAAOIIPJOFPCBF(0x17E4)
+            string arguments = ProtectedStrings.Get(0x17E4)
                 + fileName
-                + MGKBCNCGJBMBMCNDCPFDAIBGIANPOKNBJNPP.PMGHKJMFFJJOGAGDICELDLBMPBALANDDKCGB.COMJHLHHFNNLPOCNJJOBOJAAAOIIPJOFPCBF(0x17EA)
+                + ProtectedStrings.Get(0x17EA)
                 + helperArguments;
             Logger.Debug(
-                MGKBCNCGJBMBMCNDCPFDAIBGIANPOKNBJNPP.PMGHKJMFFJJOGAGDICELDLBMPBALANDDKCGB.COMJHLHHFNNLPOCNJJOBOJAAAOIIPJOFPCBF(0x17F8),
+                ProtectedStrings.Get(0x17F8),
                 fileName,
                 arguments
             );
@@ -145,7 +147,7 @@ namespace Notifications
             {
                 Logger.Error(
                     ex,
-                    MGKBCNCGJBMBMCNDCPFDAIBGIANPOKNBJNPP.PMGHKJMFFJJOGAGDICELDLBMPBALANDDKCGB.COMJHLHHFNNLPOCNJJOBOJAAAOIIPJOFPCBF(0x186C),
+                    ProtectedStrings.Get(0x186C),
                     fileName
                 );
                 // Rethrown so that each caller chooses how to log it. Both callers catch it, so
@@ -192,7 +194,7 @@ namespace Notifications
             {
                 Logger.Error(
                     ex,
-                    MGKBCNCGJBMBMCNDCPFDAIBGIANPOKNBJNPP.PMGHKJMFFJJOGAGDICELDLBMPBALANDDKCGB.COMJHLHHFNNLPOCNJJOBOJAAAOIIPJOFPCBF(0x18B4)
+                    ProtectedStrings.Get(0x18B4)
                 );
             }
         }
@@ -211,15 +213,15 @@ namespace Notifications
                 // Failure to reach the helper is only logged at Debug level. The timed cleanup
                 // kills it anyway.
                 StartHelper(
-                    MGKBCNCGJBMBMCNDCPFDAIBGIANPOKNBJNPP.PMGHKJMFFJJOGAGDICELDLBMPBALANDDKCGB.COMJHLHHFNNLPOCNJJOBOJAAAOIIPJOFPCBF(0x2E60),
-                    MGKBCNCGJBMBMCNDCPFDAIBGIANPOKNBJNPP.PMGHKJMFFJJOGAGDICELDLBMPBALANDDKCGB.COMJHLHHFNNLPOCNJJOBOJAAAOIIPJOFPCBF(0x2E7E)
+                    ProtectedStrings.Get(0x2E60),
+                    ProtectedStrings.Get(0x2E7E)
                 );
             }
             catch (Exception ex)
             {
                 Logger.Debug(
                     ex,
-                    MGKBCNCGJBMBMCNDCPFDAIBGIANPOKNBJNPP.PMGHKJMFFJJOGAGDICELDLBMPBALANDDKCGB.COMJHLHHFNNLPOCNJJOBOJAAAOIIPJOFPCBF(0x2E8C)
+                    ProtectedStrings.Get(0x2E8C)
                 );
             }
             // Moves the wait and cleanup off the caller's context.
@@ -233,18 +235,18 @@ namespace Notifications
         public async Task ShowNotification()
         {
             Logger.Debug(
-                MGKBCNCGJBMBMCNDCPFDAIBGIANPOKNBJNPP.PMGHKJMFFJJOGAGDICELDLBMPBALANDDKCGB.COMJHLHHFNNLPOCNJJOBOJAAAOIIPJOFPCBF(0x2ECE)
+                ProtectedStrings.Get(0x2ECE)
             );
             string notifierDirectory = GetNotifierDirectory(
                 GetProductName()
             );
             string sourcePath = Path.Combine(
                 GetInstallDirectory(),
-                MGKBCNCGJBMBMCNDCPFDAIBGIANPOKNBJNPP.PMGHKJMFFJJOGAGDICELDLBMPBALANDDKCGB.COMJHLHHFNNLPOCNJJOBOJAAAOIIPJOFPCBF(0x16F8)
+                ProtectedStrings.Get(0x16F8)
             );
             string targetPath = Path.Combine(
                 notifierDirectory,
-                MGKBCNCGJBMBMCNDCPFDAIBGIANPOKNBJNPP.PMGHKJMFFJJOGAGDICELDLBMPBALANDDKCGB.COMJHLHHFNNLPOCNJJOBOJAAAOIIPJOFPCBF(0x16F8)
+                ProtectedStrings.Get(0x16F8)
             );
             try
             {
@@ -268,7 +270,7 @@ namespace Notifications
                 // fail.
                 Logger.Error(
                     ex,
-                    MGKBCNCGJBMBMCNDCPFDAIBGIANPOKNBJNPP.PMGHKJMFFJJOGAGDICELDLBMPBALANDDKCGB.COMJHLHHFNNLPOCNJJOBOJAAAOIIPJOFPCBF(0x2F1E)
+                    ProtectedStrings.Get(0x2F1E)
                 );
             }
             try
@@ -276,7 +278,7 @@ namespace Notifications
                 // The helper is given the copied file's path, not the install copy, and that copy
                 // is what Cleanup deletes.
                 StartHelper(
-                    MGKBCNCGJBMBMCNDCPFDAIBGIANPOKNBJNPP.PMGHKJMFFJJOGAGDICELDLBMPBALANDDKCGB.COMJHLHHFNNLPOCNJJOBOJAAAOIIPJOFPCBF(0x2F7C),
+                    ProtectedStrings.Get(0x2F7C),
                     targetPath
                 );
             }
@@ -284,7 +286,7 @@ namespace Notifications
             {
                 Logger.Debug(
                     ex,
-                    MGKBCNCGJBMBMCNDCPFDAIBGIANPOKNBJNPP.PMGHKJMFFJJOGAGDICELDLBMPBALANDDKCGB.COMJHLHHFNNLPOCNJJOBOJAAAOIIPJOFPCBF(0x2F8A)
+                    ProtectedStrings.Get(0x2F8A)
                 );
             }
             // The helper gets 60 seconds on screen before it is killed and its folder removed.

@@ -1,6 +1,7 @@
 using Foundation.Common.Threading;
 using NLog;
 using System;
+using Calnoren;
 using Calnoren.Common.Wcf;
 using Calnoren.Service.Management;
 using System.Globalization;
@@ -36,7 +37,7 @@ internal sealed class ServiceApplication
    [MethodImpl(MethodImplOptions.NoInlining)]
    public void Bootstrap()
    {
-      Logger.Trace(MGKBCNCGJBMBMCNDCPFDAIBGIANPOKNBJNPP.PMGHKJMFFJJOGAGDICELDLBMPBALANDDKCGB.COMJHLHHFNNLPOCNJJOBOJAAAOIIPJOFPCBF(248));
+      Logger.Trace(ProtectedStrings.Get(248));
       // Before Start builds the channel, whose registry initializes the tracking that sends what this keeps.
       Srv.Infrastructure.ExceptionTrackingControls.SetupEarlyTracking();
    }
@@ -51,7 +52,7 @@ internal sealed class ServiceApplication
    [MethodImpl(MethodImplOptions.NoInlining)]
    public async Task Start()
    {
-      Logger.Trace(MGKBCNCGJBMBMCNDCPFDAIBGIANPOKNBJNPP.PMGHKJMFFJJOGAGDICELDLBMPBALANDDKCGB.COMJHLHHFNNLPOCNJJOBOJAAAOIIPJOFPCBF(6420));
+      Logger.Trace(ProtectedStrings.Get(6420));
       await syncLock.WaitAsync();
       try
       {
@@ -68,7 +69,7 @@ internal sealed class ServiceApplication
       }
       catch (Exception exception)
       {
-         Logger.Error(exception, MGKBCNCGJBMBMCNDCPFDAIBGIANPOKNBJNPP.PMGHKJMFFJJOGAGDICELDLBMPBALANDDKCGB.COMJHLHHFNNLPOCNJJOBOJAAAOIIPJOFPCBF(6434));
+         Logger.Error(exception, ProtectedStrings.Get(6434));
          throw;
       }
       finally
@@ -89,7 +90,7 @@ internal sealed class ServiceApplication
       }
       catch (Exception exception)
       {
-         Logger.Error(exception, MGKBCNCGJBMBMCNDCPFDAIBGIANPOKNBJNPP.PMGHKJMFFJJOGAGDICELDLBMPBALANDDKCGB.COMJHLHHFNNLPOCNJJOBOJAAAOIIPJOFPCBF(6492));
+         Logger.Error(exception, ProtectedStrings.Get(6492));
       }
       finally
       {
@@ -105,7 +106,7 @@ internal sealed class ServiceApplication
    [MethodImpl(MethodImplOptions.NoInlining)]
    private async Task StartClientAppAsync()
    {
-      Logger.Info(MGKBCNCGJBMBMCNDCPFDAIBGIANPOKNBJNPP.PMGHKJMFFJJOGAGDICELDLBMPBALANDDKCGB.COMJHLHHFNNLPOCNJJOBOJAAAOIIPJOFPCBF(6558));
+      Logger.Info(ProtectedStrings.Get(6558));
       await syncLock.WaitAsync();
       try
       {
@@ -113,7 +114,7 @@ internal sealed class ServiceApplication
       }
       catch (Exception exception)
       {
-         Logger.Error(exception, MGKBCNCGJBMBMCNDCPFDAIBGIANPOKNBJNPP.PMGHKJMFFJJOGAGDICELDLBMPBALANDDKCGB.COMJHLHHFNNLPOCNJJOBOJAAAOIIPJOFPCBF(6674));
+         Logger.Error(exception, ProtectedStrings.Get(6674));
       }
       finally
       {
@@ -126,13 +127,13 @@ internal sealed class ServiceApplication
       // Leaves the caller's context so that the lock wait and the close continuations do not
       // depend on it.
       await ContextEx.SwitchToThreadPool(false);
-      Logger.Trace(MGKBCNCGJBMBMCNDCPFDAIBGIANPOKNBJNPP.PMGHKJMFFJJOGAGDICELDLBMPBALANDDKCGB.COMJHLHHFNNLPOCNJJOBOJAAAOIIPJOFPCBF(6732));
+      Logger.Trace(ProtectedStrings.Get(6732));
       await syncLock.WaitAsync();
       // Null means Start never finished or the host was already closed; the lock must still be
       // released on this early return.
       if (serviceHost == null)
       {
-         Logger.Warn(MGKBCNCGJBMBMCNDCPFDAIBGIANPOKNBJNPP.PMGHKJMFFJJOGAGDICELDLBMPBALANDDKCGB.COMJHLHHFNNLPOCNJJOBOJAAAOIIPJOFPCBF(6754), MGKBCNCGJBMBMCNDCPFDAIBGIANPOKNBJNPP.PMGHKJMFFJJOGAGDICELDLBMPBALANDDKCGB.COMJHLHHFNNLPOCNJJOBOJAAAOIIPJOFPCBF(6732));
+         Logger.Warn(ProtectedStrings.Get(6754), ProtectedStrings.Get(6732));
          syncLock.Release();
          return;
       }
@@ -143,21 +144,21 @@ internal sealed class ServiceApplication
       }
       catch (ObjectDisposedException ex)
       {
-         Logger.Error(ex, CultureInfo.InvariantCulture, MGKBCNCGJBMBMCNDCPFDAIBGIANPOKNBJNPP.PMGHKJMFFJJOGAGDICELDLBMPBALANDDKCGB.COMJHLHHFNNLPOCNJJOBOJAAAOIIPJOFPCBF(6802));
+         Logger.Error(ex, CultureInfo.InvariantCulture, ProtectedStrings.Get(6802));
       }
       catch (CommunicationException ex2)
       {
-         Logger.Error(ex2, CultureInfo.InvariantCulture, MGKBCNCGJBMBMCNDCPFDAIBGIANPOKNBJNPP.PMGHKJMFFJJOGAGDICELDLBMPBALANDDKCGB.COMJHLHHFNNLPOCNJJOBOJAAAOIIPJOFPCBF(6856));
+         Logger.Error(ex2, CultureInfo.InvariantCulture, ProtectedStrings.Get(6856));
          serviceHost.Abort();
       }
       catch (System.TimeoutException ex3)
       {
-         Logger.Warn(ex3, CultureInfo.InvariantCulture, MGKBCNCGJBMBMCNDCPFDAIBGIANPOKNBJNPP.PMGHKJMFFJJOGAGDICELDLBMPBALANDDKCGB.COMJHLHHFNNLPOCNJJOBOJAAAOIIPJOFPCBF(6934), CloseTimeout);
+         Logger.Warn(ex3, CultureInfo.InvariantCulture, ProtectedStrings.Get(6934), CloseTimeout);
          serviceHost.Abort();
       }
       catch (Exception ex4)
       {
-         Logger.Error(ex4, CultureInfo.InvariantCulture, MGKBCNCGJBMBMCNDCPFDAIBGIANPOKNBJNPP.PMGHKJMFFJJOGAGDICELDLBMPBALANDDKCGB.COMJHLHHFNNLPOCNJJOBOJAAAOIIPJOFPCBF(6856));
+         Logger.Error(ex4, CultureInfo.InvariantCulture, ProtectedStrings.Get(6856));
          serviceHost.Abort();
       }
       finally
@@ -167,14 +168,14 @@ internal sealed class ServiceApplication
          serviceHost.Abort();
          Disposable.TryDispose(serviceHost);
          serviceHost = null;
-         Logger.Trace<TimeSpan>(MGKBCNCGJBMBMCNDCPFDAIBGIANPOKNBJNPP.PMGHKJMFFJJOGAGDICELDLBMPBALANDDKCGB.COMJHLHHFNNLPOCNJJOBOJAAAOIIPJOFPCBF(7032), valueStopwatch.Elapsed);
+         Logger.Trace<TimeSpan>(ProtectedStrings.Get(7032), valueStopwatch.Elapsed);
          syncLock.Release();
       }
    }
    [MethodImpl(MethodImplOptions.NoInlining)]
    public async Task Stop(TimeSpan timeout)
    {
-      Logger.Trace(MGKBCNCGJBMBMCNDCPFDAIBGIANPOKNBJNPP.PMGHKJMFFJJOGAGDICELDLBMPBALANDDKCGB.COMJHLHHFNNLPOCNJJOBOJAAAOIIPJOFPCBF(7084));
+      Logger.Trace(ProtectedStrings.Get(7084));
       ValueStopwatch valueStopwatch = ValueStopwatch.StartNew();
       // Shutdown runs on the thread pool so that the timeout race below can finish even if
       // ShutdownAsync blocks synchronously.
@@ -183,18 +184,18 @@ internal sealed class ServiceApplication
       // exception that is thrown to the caller.
       if (await Task.WhenAny(shutdownTask, Task.Delay(timeout)) != shutdownTask)
       {
-         System.TimeoutException timeoutException = new System.TimeoutException(MGKBCNCGJBMBMCNDCPFDAIBGIANPOKNBJNPP.PMGHKJMFFJJOGAGDICELDLBMPBALANDDKCGB.COMJHLHHFNNLPOCNJJOBOJAAAOIIPJOFPCBF(7096));
+         System.TimeoutException timeoutException = new System.TimeoutException(ProtectedStrings.Get(7096));
          exitedSource.SafeSetException(timeoutException);
          throw timeoutException;
       }
-      Logger.Trace(MGKBCNCGJBMBMCNDCPFDAIBGIANPOKNBJNPP.PMGHKJMFFJJOGAGDICELDLBMPBALANDDKCGB.COMJHLHHFNNLPOCNJJOBOJAAAOIIPJOFPCBF(7150), MGKBCNCGJBMBMCNDCPFDAIBGIANPOKNBJNPP.PMGHKJMFFJJOGAGDICELDLBMPBALANDDKCGB.COMJHLHHFNNLPOCNJJOBOJAAAOIIPJOFPCBF(7084), valueStopwatch.Elapsed);
+      Logger.Trace(ProtectedStrings.Get(7150), ProtectedStrings.Get(7084), valueStopwatch.Elapsed);
       // TrySetResult leaves the outcome unchanged if Exited already completed.
       exitedSource.TrySetResult(null);
    }
    [MethodImpl(MethodImplOptions.NoInlining)]
    public bool HandlePowerEvent(PowerBroadcastStatus powerStatus)
    {
-      Logger.Trace(CultureInfo.InvariantCulture, MGKBCNCGJBMBMCNDCPFDAIBGIANPOKNBJNPP.PMGHKJMFFJJOGAGDICELDLBMPBALANDDKCGB.COMJHLHHFNNLPOCNJJOBOJAAAOIIPJOFPCBF(270), MGKBCNCGJBMBMCNDCPFDAIBGIANPOKNBJNPP.PMGHKJMFFJJOGAGDICELDLBMPBALANDDKCGB.COMJHLHHFNNLPOCNJJOBOJAAAOIIPJOFPCBF(290), powerStatus);
+      Logger.Trace(CultureInfo.InvariantCulture, ProtectedStrings.Get(270), ProtectedStrings.Get(290), powerStatus);
       // Throws NullReferenceException if a power event arrives before Start assigned the channel;
       // the event is always reported as handled.
       managementChannel.HandlePowerEvent(powerStatus);
@@ -203,7 +204,7 @@ internal sealed class ServiceApplication
    [MethodImpl(MethodImplOptions.NoInlining)]
    public void HandleSessionLogon()
    {
-      Logger.Trace(MGKBCNCGJBMBMCNDCPFDAIBGIANPOKNBJNPP.PMGHKJMFFJJOGAGDICELDLBMPBALANDDKCGB.COMJHLHHFNNLPOCNJJOBOJAAAOIIPJOFPCBF(326));
+      Logger.Trace(ProtectedStrings.Get(326));
       // Passes false as firstRun, so each logon relaunches the client whenever the setting allows
       // it.
       _ = Task.Run(() => RunStartupAsync(false));
@@ -211,7 +212,7 @@ internal sealed class ServiceApplication
    [MethodImpl(MethodImplOptions.NoInlining)]
    public void HandleExternalCommand(int command)
    {
-      Logger.Trace(CultureInfo.InvariantCulture, MGKBCNCGJBMBMCNDCPFDAIBGIANPOKNBJNPP.PMGHKJMFFJJOGAGDICELDLBMPBALANDDKCGB.COMJHLHHFNNLPOCNJJOBOJAAAOIIPJOFPCBF(270), MGKBCNCGJBMBMCNDCPFDAIBGIANPOKNBJNPP.PMGHKJMFFJJOGAGDICELDLBMPBALANDDKCGB.COMJHLHHFNNLPOCNJJOBOJAAAOIIPJOFPCBF(366), command);
+      Logger.Trace(CultureInfo.InvariantCulture, ProtectedStrings.Get(270), ProtectedStrings.Get(366), command);
       string[] arguments = null;
       // Only 128, 129 and 130 map to client arguments; every other code is logged and ignored.
       switch (command)
@@ -219,20 +220,20 @@ internal sealed class ServiceApplication
          case 129:
             arguments = new string[1]
             {
-               MGKBCNCGJBMBMCNDCPFDAIBGIANPOKNBJNPP.PMGHKJMFFJJOGAGDICELDLBMPBALANDDKCGB.COMJHLHHFNNLPOCNJJOBOJAAAOIIPJOFPCBF(412)
+               ProtectedStrings.Get(412)
             };
             break;
          case 128:
             arguments = new string[1]
             {
-               MGKBCNCGJBMBMCNDCPFDAIBGIANPOKNBJNPP.PMGHKJMFFJJOGAGDICELDLBMPBALANDDKCGB.COMJHLHHFNNLPOCNJJOBOJAAAOIIPJOFPCBF(426)
+               ProtectedStrings.Get(426)
             };
             break;
          case 130:
             arguments = new string[2]
             {
-               MGKBCNCGJBMBMCNDCPFDAIBGIANPOKNBJNPP.PMGHKJMFFJJOGAGDICELDLBMPBALANDDKCGB.COMJHLHHFNNLPOCNJJOBOJAAAOIIPJOFPCBF(480),
-               MGKBCNCGJBMBMCNDCPFDAIBGIANPOKNBJNPP.PMGHKJMFFJJOGAGDICELDLBMPBALANDDKCGB.COMJHLHHFNNLPOCNJJOBOJAAAOIIPJOFPCBF(522)
+               ProtectedStrings.Get(480),
+               ProtectedStrings.Get(522)
             };
             break;
       }
@@ -244,12 +245,12 @@ internal sealed class ServiceApplication
          {
             try
             {
-               Logger.Info(MGKBCNCGJBMBMCNDCPFDAIBGIANPOKNBJNPP.PMGHKJMFFJJOGAGDICELDLBMPBALANDDKCGB.COMJHLHHFNNLPOCNJJOBOJAAAOIIPJOFPCBF(7182), string.Join(MGKBCNCGJBMBMCNDCPFDAIBGIANPOKNBJNPP.PMGHKJMFFJJOGAGDICELDLBMPBALANDDKCGB.COMJHLHHFNNLPOCNJJOBOJAAAOIIPJOFPCBF(6130), arguments));
+               Logger.Info(ProtectedStrings.Get(7182), string.Join(ProtectedStrings.Get(6130), arguments));
                ClientAppHelper.StartInUserSession(arguments);
             }
             catch (Exception exception)
             {
-               Logger.Error(exception, MGKBCNCGJBMBMCNDCPFDAIBGIANPOKNBJNPP.PMGHKJMFFJJOGAGDICELDLBMPBALANDDKCGB.COMJHLHHFNNLPOCNJJOBOJAAAOIIPJOFPCBF(7264));
+               Logger.Error(exception, ProtectedStrings.Get(7264));
             }
          });
       }

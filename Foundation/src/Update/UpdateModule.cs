@@ -1,7 +1,7 @@
 namespace Foundation.Update
 {
     using Foundation.Vpn.Sdk;
-    using ProtectedStrings = j5wkyNJoEQPLa8Rspw.HRi1oSK7k1NQfXUmwB;
+    using Runtime;
     using System.Runtime.CompilerServices;
 
     public class UpdateModule : IServiceModule
@@ -9,7 +9,7 @@ namespace Foundation.Update
         [MethodImpl (MethodImplOptions.NoInlining)]
         public UpdateModule ()
         {
-            GQDo1JHu0SZaSVZYoH.y9QxMPcmpsyFBxX5WF.MIKDPFEDGKIIHOKIODCOCNLCPNFBIBJNKBEB ();
+            RuntimeHelper.Initialize ();
         }
 
         [MethodImpl (MethodImplOptions.NoInlining)]
@@ -17,7 +17,7 @@ namespace Foundation.Update
         {
             // Throws before registering anything when the registrar is missing, so a null
             // container never leaves the update service half-registered.
-            Annotations.Check.NotNull (registrar, ProtectedStrings.jaF3pdf1Vb (1552));
+            Annotations.Check.NotNull (registrar, ProtectedStrings.Get (1552));
 
             // Registered as a singleton, so every consumer shares one update configurator
             // instance.

@@ -14,7 +14,7 @@ namespace Calnoren.Common.Rpc
         /// <summary>
         /// Stages these settings in <paramref name="settings"/>; its Save writes them.
         /// </summary>
-        public void ApplyTo(EFHAFLIHDJBHGJNDDOEFFJELAJDENGLPFBPM settings)
+        public void ApplyTo(SettingsStore settings)
         {
             settings.Stage(this);
         }

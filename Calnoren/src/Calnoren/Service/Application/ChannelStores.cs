@@ -9,22 +9,14 @@ using Foundation.Vpn.Sdk;
 namespace Calnoren.Service.Application
 {
     /// <summary>
-    /// The service locator: answers from the registry the channel built.
-    /// </summary>
-    internal static class GPOIMFPLHPFELPNOMGOKNNOLFLIDLGILBENA
-    {
-        public static T Resolve<T>() => ServiceRegistry.Instance.GetInstance<T>();
-    }
-
-    /// <summary>
     /// Writes configurable properties through the configuration manager, which saves each with its settings.
     /// </summary>
-    internal static class IPFHILFBPIBADJELEFNJEEEIJGBNLLHKDFPC
+    internal static class ConfigurableProperties
     {
-        public static void SetBackingProperties(EFHAFLIHDJBHGJNDDOEFFJELAJDENGLPFBPM settings, IEnumerable<ConfigurableProperty> properties)
+        public static void SetBackingProperties(SettingsStore settings, IEnumerable<ConfigurableProperty> properties)
         {
             Guard.NotNull(settings, nameof(settings));
-            var manager = GPOIMFPLHPFELPNOMGOKNNOLFLIDLGILBENA.Resolve<IConfigurationManager>();
+            var manager = ServiceRegistry.Instance.GetInstance<IConfigurationManager>();
             foreach (var property in properties)
             {
                 manager.SetPropertyValue(property.Scope, property.Name, property.DefaultValue);
@@ -35,7 +27,7 @@ namespace Calnoren.Service.Application
     /// <summary>
     /// The user settings by key, as the user settings manager keeps them.
     /// </summary>
-    internal static class IBPGFGAALFNPCHONOHDCJFPDENFNONDDDFHB
+    internal static class UserSettings
     {
         private static readonly UserSettingsManager Settings = new UserSettingsManager();
 

@@ -100,8 +100,8 @@ namespace Calnoren.Service.Application
                     _registryDataContainer.CreateSecureValuable(
                             nameof(ManagementChannelImpl) + "." + nameof(NetworkSettings),
                             new NetworkSettingsData());
-            EFHAFLIHDJBHGJNDDOEFFJELAJDENGLPFBPM.Default.GeneralSettings = _generalSettings;
-            EFHAFLIHDJBHGJNDDOEFFJELAJDENGLPFBPM.Default.NetworkSettings = _networkSettings;
+            SettingsStore.Default.GeneralSettings = _generalSettings;
+            SettingsStore.Default.NetworkSettings = _networkSettings;
 
             _subscriptionProvider =
                     _registryDataContainer.CreateValuable(

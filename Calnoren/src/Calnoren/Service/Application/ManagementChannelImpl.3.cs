@@ -43,7 +43,7 @@ namespace Calnoren.Service.Application
 
             // When no mapping exists the id is logged and an empty string is returned rather than
             // an exception, so callers must accept an empty time zone.
-            Logger.Warn(CultureInfo.InvariantCulture, MGKBCNCGJBMBMCNDCPFDAIBGIANPOKNBJNPP.PMGHKJMFFJJOGAGDICELDLBMPBALANDDKCGB.COMJHLHHFNNLPOCNJJOBOJAAAOIIPJOFPCBF(2760), timeZoneInfo.Id);
+            Logger.Warn(CultureInfo.InvariantCulture, ProtectedStrings.Get(2760), timeZoneInfo.Id);
             return string.Empty;
         }
 
@@ -52,28 +52,28 @@ namespace Calnoren.Service.Application
         {
             // The tag is backed by the data container under a fixed key and default, so it can be
             // persisted and later changed.
-            var tag = dataContainer.CreateValuable<string>(MGKBCNCGJBMBMCNDCPFDAIBGIANPOKNBJNPP.PMGHKJMFFJJOGAGDICELDLBMPBALANDDKCGB.COMJHLHHFNNLPOCNJJOBOJAAAOIIPJOFPCBF(2864), MGKBCNCGJBMBMCNDCPFDAIBGIANPOKNBJNPP.PMGHKJMFFJJOGAGDICELDLBMPBALANDDKCGB.COMJHLHHFNNLPOCNJJOBOJAAAOIIPJOFPCBF(2888));
+            var tag = dataContainer.CreateValuable<string>(ProtectedStrings.Get(2864), ProtectedStrings.Get(2888));
             var clientTagProvider = CreateChannelProvider(tag);
 
             var assembly = typeof(ManagementChannelImpl).Assembly;
 
             // Several fields are fixed strings, while the version, release and product name are
             // read from this assembly's attributes, so they follow the build.
-            var result = new DEOGKICDPLMNPPAIJHHGFDAMIABGBBJFPKNK.LMNMJLIFKOCMJBKHCAIAFBMFAJLAPIBJKCJA
+            var result = new ProductInstance
             {
                 FullImageName = System.Diagnostics.Process.GetCurrentProcess().MainModule?.FileName ?? string.Empty,
                 DisplayName = assembly.GetProductName(),
 
-                PrimaryCanonicalName = MGKBCNCGJBMBMCNDCPFDAIBGIANPOKNBJNPP.PMGHKJMFFJJOGAGDICELDLBMPBALANDDKCGB.COMJHLHHFNNLPOCNJJOBOJAAAOIIPJOFPCBF(2916),
+                PrimaryCanonicalName = ProtectedStrings.Get(2916),
 
                 AlternativeCanonicalNames = ImmutableArray.Create(
-                    MGKBCNCGJBMBMCNDCPFDAIBGIANPOKNBJNPP.PMGHKJMFFJJOGAGDICELDLBMPBALANDDKCGB.COMJHLHHFNNLPOCNJJOBOJAAAOIIPJOFPCBF(2946),
-                    MGKBCNCGJBMBMCNDCPFDAIBGIANPOKNBJNPP.PMGHKJMFFJJOGAGDICELDLBMPBALANDDKCGB.COMJHLHHFNNLPOCNJJOBOJAAAOIIPJOFPCBF(2956)),
+                    ProtectedStrings.Get(2946),
+                    ProtectedStrings.Get(2956)),
 
-                Brand = MGKBCNCGJBMBMCNDCPFDAIBGIANPOKNBJNPP.PMGHKJMFFJJOGAGDICELDLBMPBALANDDKCGB.COMJHLHHFNNLPOCNJJOBOJAAAOIIPJOFPCBF(2946),
+                Brand = ProtectedStrings.Get(2946),
                 DeviceHash = UserHash.Provider,
 
-                PackageId = MGKBCNCGJBMBMCNDCPFDAIBGIANPOKNBJNPP.PMGHKJMFFJJOGAGDICELDLBMPBALANDDKCGB.COMJHLHHFNNLPOCNJJOBOJAAAOIIPJOFPCBF(2986),
+                PackageId = ProtectedStrings.Get(2986),
                 Tag = tag,
                 Channel = clientTagProvider,
 
@@ -96,7 +96,7 @@ namespace Calnoren.Service.Application
             // the tag second.
             var providers = new IValueProvider<string>[]
             {
-                ((QuirkContainer)Quirks.Instance).Get<string>(MGKBCNCGJBMBMCNDCPFDAIBGIANPOKNBJNPP.PMGHKJMFFJJOGAGDICELDLBMPBALANDDKCGB.COMJHLHHFNNLPOCNJJOBOJAAAOIIPJOFPCBF(3040)),
+                ((QuirkContainer)Quirks.Instance).Get<string>(ProtectedStrings.Get(3040)),
                 parsedProductTagProvider
             };
 
@@ -152,7 +152,7 @@ namespace Calnoren.Service.Application
             }
             catch (Exception ex)
             {
-                Logger.Error(ex, MGKBCNCGJBMBMCNDCPFDAIBGIANPOKNBJNPP.PMGHKJMFFJJOGAGDICELDLBMPBALANDDKCGB.COMJHLHHFNNLPOCNJJOBOJAAAOIIPJOFPCBF(3070), caller);
+                Logger.Error(ex, ProtectedStrings.Get(3070), caller);
                 // GetBaseException unwraps nested inner exceptions, for example the inner
                 // exceptions of a TargetInvocationException, so the fault carries the root message
                 // rather than a wrapper's message.
@@ -173,7 +173,7 @@ namespace Calnoren.Service.Application
             }
             catch (Exception ex)
             {
-                Logger.Error(ex, MGKBCNCGJBMBMCNDCPFDAIBGIANPOKNBJNPP.PMGHKJMFFJJOGAGDICELDLBMPBALANDDKCGB.COMJHLHHFNNLPOCNJJOBOJAAAOIIPJOFPCBF(3070), caller);
+                Logger.Error(ex, ProtectedStrings.Get(3070), caller);
                 var problem = ex.GetBaseException().Message;
                 throw CreateFaultException(caller, problem);
             }
@@ -188,7 +188,7 @@ namespace Calnoren.Service.Application
             }
             catch (Exception ex)
             {
-                Logger.Error(ex, MGKBCNCGJBMBMCNDCPFDAIBGIANPOKNBJNPP.PMGHKJMFFJJOGAGDICELDLBMPBALANDDKCGB.COMJHLHHFNNLPOCNJJOBOJAAAOIIPJOFPCBF(3070), caller);
+                Logger.Error(ex, ProtectedStrings.Get(3070), caller);
                 var problem = ex.GetBaseException().Message;
                 throw CreateFaultException(caller, problem);
             }
@@ -203,7 +203,7 @@ namespace Calnoren.Service.Application
             }
             catch (Exception ex)
             {
-                Logger.Error(ex, MGKBCNCGJBMBMCNDCPFDAIBGIANPOKNBJNPP.PMGHKJMFFJJOGAGDICELDLBMPBALANDDKCGB.COMJHLHHFNNLPOCNJJOBOJAAAOIIPJOFPCBF(3070), caller);
+                Logger.Error(ex, ProtectedStrings.Get(3070), caller);
                 var problem = ex.GetBaseException().Message;
                 throw CreateFaultException(caller, problem);
             }
@@ -218,7 +218,7 @@ namespace Calnoren.Service.Application
             }
             catch (Exception ex)
             {
-                Logger.Error(ex, MGKBCNCGJBMBMCNDCPFDAIBGIANPOKNBJNPP.PMGHKJMFFJJOGAGDICELDLBMPBALANDDKCGB.COMJHLHHFNNLPOCNJJOBOJAAAOIIPJOFPCBF(3070), caller);
+                Logger.Error(ex, ProtectedStrings.Get(3070), caller);
                 var problem = ex.GetBaseException().Message;
                 throw CreateFaultException(caller, problem);
             }
@@ -233,7 +233,7 @@ namespace Calnoren.Service.Application
             }
             catch (Exception ex)
             {
-                Logger.Error(ex, MGKBCNCGJBMBMCNDCPFDAIBGIANPOKNBJNPP.PMGHKJMFFJJOGAGDICELDLBMPBALANDDKCGB.COMJHLHHFNNLPOCNJJOBOJAAAOIIPJOFPCBF(3070), caller);
+                Logger.Error(ex, ProtectedStrings.Get(3070), caller);
                 var problem = ex.GetBaseException().Message;
                 throw CreateFaultException(caller, problem);
             }
@@ -248,7 +248,7 @@ namespace Calnoren.Service.Application
             }
             catch (Exception ex)
             {
-                Logger.Error(ex, MGKBCNCGJBMBMCNDCPFDAIBGIANPOKNBJNPP.PMGHKJMFFJJOGAGDICELDLBMPBALANDDKCGB.COMJHLHHFNNLPOCNJJOBOJAAAOIIPJOFPCBF(3070), caller);
+                Logger.Error(ex, ProtectedStrings.Get(3070), caller);
                 var problem = ex.GetBaseException().Message;
                 throw CreateFaultException(caller, problem);
             }
@@ -263,7 +263,7 @@ namespace Calnoren.Service.Application
             }
             catch (Exception ex)
             {
-                Logger.Error(ex, MGKBCNCGJBMBMCNDCPFDAIBGIANPOKNBJNPP.PMGHKJMFFJJOGAGDICELDLBMPBALANDDKCGB.COMJHLHHFNNLPOCNJJOBOJAAAOIIPJOFPCBF(3070), caller);
+                Logger.Error(ex, ProtectedStrings.Get(3070), caller);
                 var problem = ex.GetBaseException().Message;
                 throw CreateFaultException(caller, problem);
             }
@@ -278,7 +278,7 @@ namespace Calnoren.Service.Application
             }
             catch (Exception ex)
             {
-                Logger.Error(ex, MGKBCNCGJBMBMCNDCPFDAIBGIANPOKNBJNPP.PMGHKJMFFJJOGAGDICELDLBMPBALANDDKCGB.COMJHLHHFNNLPOCNJJOBOJAAAOIIPJOFPCBF(3070), caller);
+                Logger.Error(ex, ProtectedStrings.Get(3070), caller);
                 var problem = ex.GetBaseException().Message;
                 throw CreateFaultException(caller, problem);
             }
@@ -293,7 +293,7 @@ namespace Calnoren.Service.Application
             }
             catch (Exception ex)
             {
-                Logger.Error(ex, MGKBCNCGJBMBMCNDCPFDAIBGIANPOKNBJNPP.PMGHKJMFFJJOGAGDICELDLBMPBALANDDKCGB.COMJHLHHFNNLPOCNJJOBOJAAAOIIPJOFPCBF(3070), caller);
+                Logger.Error(ex, ProtectedStrings.Get(3070), caller);
                 var problem = ex.GetBaseException().Message;
                 throw CreateFaultException(caller, problem);
             }
@@ -308,7 +308,7 @@ namespace Calnoren.Service.Application
             }
             catch (Exception ex)
             {
-                Logger.Error(ex, MGKBCNCGJBMBMCNDCPFDAIBGIANPOKNBJNPP.PMGHKJMFFJJOGAGDICELDLBMPBALANDDKCGB.COMJHLHHFNNLPOCNJJOBOJAAAOIIPJOFPCBF(3070), caller);
+                Logger.Error(ex, ProtectedStrings.Get(3070), caller);
                 var problem = ex.GetBaseException().Message;
                 throw CreateFaultException(caller, problem);
             }
@@ -323,7 +323,7 @@ namespace Calnoren.Service.Application
             }
             catch (Exception ex)
             {
-                Logger.Error(ex, MGKBCNCGJBMBMCNDCPFDAIBGIANPOKNBJNPP.PMGHKJMFFJJOGAGDICELDLBMPBALANDDKCGB.COMJHLHHFNNLPOCNJJOBOJAAAOIIPJOFPCBF(3070), caller);
+                Logger.Error(ex, ProtectedStrings.Get(3070), caller);
                 var problem = ex.GetBaseException().Message;
                 throw CreateFaultException(caller, problem);
             }
@@ -338,7 +338,7 @@ namespace Calnoren.Service.Application
             }
             catch (Exception ex)
             {
-                Logger.Error(ex, MGKBCNCGJBMBMCNDCPFDAIBGIANPOKNBJNPP.PMGHKJMFFJJOGAGDICELDLBMPBALANDDKCGB.COMJHLHHFNNLPOCNJJOBOJAAAOIIPJOFPCBF(3070), caller);
+                Logger.Error(ex, ProtectedStrings.Get(3070), caller);
                 var problem = ex.GetBaseException().Message;
                 throw CreateFaultException(caller, problem);
             }
@@ -353,7 +353,7 @@ namespace Calnoren.Service.Application
             }
             catch (Exception ex)
             {
-                Logger.Error(ex, MGKBCNCGJBMBMCNDCPFDAIBGIANPOKNBJNPP.PMGHKJMFFJJOGAGDICELDLBMPBALANDDKCGB.COMJHLHHFNNLPOCNJJOBOJAAAOIIPJOFPCBF(3070), caller);
+                Logger.Error(ex, ProtectedStrings.Get(3070), caller);
                 var problem = ex.GetBaseException().Message;
                 throw CreateFaultException(caller, problem);
             }
@@ -368,7 +368,7 @@ namespace Calnoren.Service.Application
             }
             catch (Exception ex)
             {
-                Logger.Error(ex, MGKBCNCGJBMBMCNDCPFDAIBGIANPOKNBJNPP.PMGHKJMFFJJOGAGDICELDLBMPBALANDDKCGB.COMJHLHHFNNLPOCNJJOBOJAAAOIIPJOFPCBF(3070), caller);
+                Logger.Error(ex, ProtectedStrings.Get(3070), caller);
                 var problem = ex.GetBaseException().Message;
                 throw CreateFaultException(caller, problem);
             }
@@ -383,7 +383,7 @@ namespace Calnoren.Service.Application
             }
             catch (Exception ex)
             {
-                Logger.Error(ex, MGKBCNCGJBMBMCNDCPFDAIBGIANPOKNBJNPP.PMGHKJMFFJJOGAGDICELDLBMPBALANDDKCGB.COMJHLHHFNNLPOCNJJOBOJAAAOIIPJOFPCBF(3070), caller);
+                Logger.Error(ex, ProtectedStrings.Get(3070), caller);
                 var problem = ex.GetBaseException().Message;
                 throw CreateFaultException(caller, problem);
             }
@@ -403,7 +403,7 @@ namespace Calnoren.Service.Application
                     Operation = operation,
                     Problem = problem
                 },
-                MGKBCNCGJBMBMCNDCPFDAIBGIANPOKNBJNPP.PMGHKJMFFJJOGAGDICELDLBMPBALANDDKCGB.COMJHLHHFNNLPOCNJJOBOJAAAOIIPJOFPCBF(3100)
+                ProtectedStrings.Get(3100)
             );
         }
 
@@ -412,7 +412,7 @@ namespace Calnoren.Service.Application
         {
             // The second argument fills the caller parameter explicitly, so the fault names this
             // string instead of the member name the compiler would otherwise supply.
-            return SafeInvoke<GeneralSettingsData>(ReadGeneralSettings, MGKBCNCGJBMBMCNDCPFDAIBGIANPOKNBJNPP.PMGHKJMFFJJOGAGDICELDLBMPBALANDDKCGB.COMJHLHHFNNLPOCNJJOBOJAAAOIIPJOFPCBF(3136));
+            return SafeInvoke<GeneralSettingsData>(ReadGeneralSettings, ProtectedStrings.Get(3136));
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -423,15 +423,15 @@ namespace Calnoren.Service.Application
                 // The settings are applied to the shared default store before Save. If ApplyTo
                 // throws, Save never runs, and any values already applied stay in memory without
                 // being persisted.
-                settings.ApplyTo(EFHAFLIHDJBHGJNDDOEFFJELAJDENGLPFBPM.Default);
-                EFHAFLIHDJBHGJNDDOEFFJELAJDENGLPFBPM.Default.Save();
-            }, MGKBCNCGJBMBMCNDCPFDAIBGIANPOKNBJNPP.PMGHKJMFFJJOGAGDICELDLBMPBALANDDKCGB.COMJHLHHFNNLPOCNJJOBOJAAAOIIPJOFPCBF(3176));
+                settings.ApplyTo(SettingsStore.Default);
+                SettingsStore.Default.Save();
+            }, ProtectedStrings.Get(3176));
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public NetworkSettingsData GetNetworkSettings()
         {
-            return SafeInvoke<NetworkSettingsData>(ReadNetworkSettings, MGKBCNCGJBMBMCNDCPFDAIBGIANPOKNBJNPP.PMGHKJMFFJJOGAGDICELDLBMPBALANDDKCGB.COMJHLHHFNNLPOCNJJOBOJAAAOIIPJOFPCBF(3216));
+            return SafeInvoke<NetworkSettingsData>(ReadNetworkSettings, ProtectedStrings.Get(3216));
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -439,15 +439,15 @@ namespace Calnoren.Service.Application
         {
             SafeInvoke(() =>
             {
-                settings.ApplyTo(EFHAFLIHDJBHGJNDDOEFFJELAJDENGLPFBPM.Default);
-                EFHAFLIHDJBHGJNDDOEFFJELAJDENGLPFBPM.Default.Save();
-            }, MGKBCNCGJBMBMCNDCPFDAIBGIANPOKNBJNPP.PMGHKJMFFJJOGAGDICELDLBMPBALANDDKCGB.COMJHLHHFNNLPOCNJJOBOJAAAOIIPJOFPCBF(3256));
+                settings.ApplyTo(SettingsStore.Default);
+                SettingsStore.Default.Save();
+            }, ProtectedStrings.Get(3256));
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public ConfigurablePropertyMetadata[] GetAdvancedConfiguration()
         {
-            return SafeInvoke<ConfigurablePropertyMetadata[]>(GetConfigurationProperties, MGKBCNCGJBMBMCNDCPFDAIBGIANPOKNBJNPP.PMGHKJMFFJJOGAGDICELDLBMPBALANDDKCGB.COMJHLHHFNNLPOCNJJOBOJAAAOIIPJOFPCBF(3296));
+            return SafeInvoke<ConfigurablePropertyMetadata[]>(GetConfigurationProperties, ProtectedStrings.Get(3296));
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -459,9 +459,9 @@ namespace Calnoren.Service.Application
                 // SetBackingProperties enumerates the sequence; an error in any element is raised
                 // inside that call. A null properties array throws and is reported as a fault.
                 var backingProperties = properties.Select(am => am.ToBacking());
-                IPFHILFBPIBADJELEFNJEEEIJGBNLLHKDFPC.SetBackingProperties(EFHAFLIHDJBHGJNDDOEFFJELAJDENGLPFBPM.Default, backingProperties);
-                EFHAFLIHDJBHGJNDDOEFFJELAJDENGLPFBPM.Default.Save();
-            }, MGKBCNCGJBMBMCNDCPFDAIBGIANPOKNBJNPP.PMGHKJMFFJJOGAGDICELDLBMPBALANDDKCGB.COMJHLHHFNNLPOCNJJOBOJAAAOIIPJOFPCBF(3348));
+                ConfigurableProperties.SetBackingProperties(SettingsStore.Default, backingProperties);
+                SettingsStore.Default.Save();
+            }, ProtectedStrings.Get(3348));
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -472,13 +472,13 @@ namespace Calnoren.Service.Application
                 // ToArray forces enumeration inside SafeInvoke so that a failure while reading is
                 // caught here. A lazy sequence would instead fail later, during WCF serialisation,
                 // outside the fault conversion.
-                var result = IBPGFGAALFNPCHONOHDCJFPDENFNONDDDFHB.GetAll(keys).Select(am => new KeyedValueMetadata
+                var result = UserSettings.GetAll(keys).Select(am => new KeyedValueMetadata
                 {
                     Key = am.Key,
                     Value = am.Value
                 }).ToArray();
                 return result;
-            }, MGKBCNCGJBMBMCNDCPFDAIBGIANPOKNBJNPP.PMGHKJMFFJJOGAGDICELDLBMPBALANDDKCGB.COMJHLHHFNNLPOCNJJOBOJAAAOIIPJOFPCBF(3406));
+            }, ProtectedStrings.Get(3406));
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -493,8 +493,8 @@ namespace Calnoren.Service.Application
                     Key = am.Key,
                     Value = am.Value
                 });
-                IBPGFGAALFNPCHONOHDCJFPDENFNONDDDFHB.SetAll(values);
-            }, MGKBCNCGJBMBMCNDCPFDAIBGIANPOKNBJNPP.PMGHKJMFFJJOGAGDICELDLBMPBALANDDKCGB.COMJHLHHFNNLPOCNJJOBOJAAAOIIPJOFPCBF(3444));
+                UserSettings.SetAll(values);
+            }, ProtectedStrings.Get(3444));
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -502,7 +502,7 @@ namespace Calnoren.Service.Application
         {
             // Unlike the settings methods, the support calls are not wrapped, so their exceptions
             // reach WCF without GenericOperationFault conversion.
-            var supportChannel = GPOIMFPLHPFELPNOMGOKNNOLFLIDLGILBENA.Resolve<ISupportChannel>();
+            var supportChannel = ServiceRegistry.Instance.GetInstance<ISupportChannel>();
             var result = await supportChannel.GetSections(locale);
             return result;
         }
@@ -510,7 +510,7 @@ namespace Calnoren.Service.Application
         [MethodImpl(MethodImplOptions.NoInlining)]
         public async Task<Vote> CreateVote(Vote vote)
         {
-            var supportChannel = GPOIMFPLHPFELPNOMGOKNNOLFLIDLGILBENA.Resolve<ISupportChannel>();
+            var supportChannel = ServiceRegistry.Instance.GetInstance<ISupportChannel>();
             var result = await supportChannel.CreateVote(vote);
             return result;
         }

@@ -4,12 +4,12 @@ using System.IO;
 using Foundation.Common.Data;
 using Foundation.Vpn.Sdk;
 
-namespace DEOGKICDPLMNPPAIJHHGFDAMIABGBBJFPKNK
+namespace Calnoren.Service.Application
 {
     /// <summary>
-    /// The running product's identity, under its obfuscated name; its folders derive from its name.
+    /// The running product's identity; its folders derive from its name.
     /// </summary>
-    internal sealed class LMNMJLIFKOCMJBKHCAIAFBMFAJLAPIBJKCJA : IProductInstance, IProductConfig
+    internal sealed class ProductInstance : IProductInstance, IProductConfig
     {
         public string FullImageName { get; set; }
 

@@ -6,13 +6,13 @@ namespace Calnoren.Common.Rpc
     /// The settings store the settings operations apply to: staged settings are written by Save
     /// into the channel's settings values, the same ones the getters read.
     /// </summary>
-    public sealed class EFHAFLIHDJBHGJNDDOEFFJELAJDENGLPFBPM
+    public sealed class SettingsStore
     {
         private readonly object _lock = new object();
         private GeneralSettingsData _general;
         private NetworkSettingsData _network;
 
-        public static EFHAFLIHDJBHGJNDDOEFFJELAJDENGLPFBPM Default { get; } = new EFHAFLIHDJBHGJNDDOEFFJELAJDENGLPFBPM();
+        public static SettingsStore Default { get; } = new SettingsStore();
 
         /// <summary>
         /// Set by the channel when it creates its settings values.
