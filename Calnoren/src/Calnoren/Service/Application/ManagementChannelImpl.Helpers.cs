@@ -131,40 +131,40 @@ namespace Calnoren.Service.Application
         private static void StartNativeCrashMonitoring(IServiceRegistry serviceRegistry)
             => serviceRegistry.GetInstance<INativeCrashMonitor>().Start();
 
-        private static void ConfigureModule3(IServiceRegistrar registrar) => registrar.RegisterSingleton<Diagnostics>();
+        private static void RegisterDiagnostics(IServiceRegistrar registrar) => registrar.RegisterSingleton<Diagnostics>();
 
-        private static void ConfigureModule4(IServiceRegistrar registrar) => new global::Srv.Infrastructure.DiagnosticsModule().Register(registrar);
+        private static void RegisterDiagnosticsModule(IServiceRegistrar registrar) => new global::Srv.Infrastructure.DiagnosticsModule().Register(registrar);
 
-        private static void ConfigureModule5(IServiceRegistrar registrar)
+        private static void RegisterFirstRunAndGracefulChecker(IServiceRegistrar registrar)
         {
             registrar.RegisterSingleton<IFirstRunService, FirstRunService>();
             registrar.RegisterSingleton<IGracefulChecker, global::Service.SrvService>();
         }
 
-        private static void ConfigureModule6(IServiceRegistrar registrar) => registrar.RegisterSingleton<IConfigurationManager, ConfigurablePropertiesManager>();
+        private static void RegisterConfigurationManager(IServiceRegistrar registrar) => registrar.RegisterSingleton<IConfigurationManager, ConfigurablePropertiesManager>();
 
-        private static void ConfigureModule7(IServiceRegistrar registrar) => registrar.RegisterSingleton<IServiceStateAggregatorInternal, ServiceStateAggregator>();
+        private static void RegisterServiceStateAggregator(IServiceRegistrar registrar) => registrar.RegisterSingleton<IServiceStateAggregatorInternal, ServiceStateAggregator>();
 
-        private static void ConfigureModule8(IServiceRegistrar registrar) => registrar.RegisterSingleton<IVpnConnectionConfigurator, global::Services.Vpn.MultiplatformSpecificConfiguration>();
+        private static void RegisterVpnConnectionConfigurator(IServiceRegistrar registrar) => registrar.RegisterSingleton<IVpnConnectionConfigurator, global::Services.Vpn.MultiplatformSpecificConfiguration>();
 
-        private static void ConfigureModule9(IServiceRegistrar registrar)
+        private static void RegisterProviderDecorators(IServiceRegistrar registrar)
         {
             registrar.RegisterSingletonDecorator<INetworkChangePropertiesProvider, Desktop.Network.NetworkChangePropertiesProvider>();
             registrar.RegisterSingletonDecorator<IBlockFilterPropertiesProvider, global::Srv.Infrastructure.BlockFilterPropertiesProviderDecorator>();
         }
 
-        private static void ConfigureModule10(IServiceRegistrar registrar) => registrar.RegisterSingleton<IUpdateNotificator, global::Notifications.UpdateNotificator>();
+        private static void RegisterUpdateNotificator(IServiceRegistrar registrar) => registrar.RegisterSingleton<IUpdateNotificator, global::Notifications.UpdateNotificator>();
 
-        private static void ConfigureModule11(IServiceRegistrar registrar)
+        private static void RegisterSdConfigAndExtProcConfiguration(IServiceRegistrar registrar)
         {
             registrar.RegisterSingleton<ISdConfigService, global::Dalnono.Service.Common.Service.SdConfigService>();
             registrar.RegisterSingleton<IExtProcConfiguration, ExtProcConfiguration>();
         }
 
-        private static void ConfigureModule12(IServiceRegistrar registrar)
+        private static void RegisterConnectionAnalyticsParameters(IServiceRegistrar registrar)
             => registrar.RegisterSingleton<Foundation.Analytics.ConnectionAnalytics.ConnectionAnalyticsParametersBase, global::Srv.Infrastructure.ConnectionAnalyticsParameters>();
 
-        private static void ConfigureModule13(IServiceRegistrar registrar) => registrar.RegisterSingleton<ILoggerConfiguration, LoggerConfiguration>();
+        private static void RegisterLoggerConfiguration(IServiceRegistrar registrar) => registrar.RegisterSingleton<ILoggerConfiguration, LoggerConfiguration>();
 
         private const string _errFunctionFailed = "Function {0} failed.";
         private const string _errGetVersionStringFailed = "The version string could not be read.";

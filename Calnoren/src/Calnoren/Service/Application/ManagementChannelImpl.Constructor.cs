@@ -264,17 +264,17 @@ namespace Calnoren.Service.Application
                                     nameof(DispatcherKind.TestVpnConnected),
                                     Diagnostics.TestVpnConnected);
                         }))
-                        .AddToRegistry(ServiceModule.Create(ConfigureModule3))
-                        .AddToRegistry(ServiceModule.Create(ConfigureModule4))
-                        .AddToRegistry(ServiceModule.Create(ConfigureModule5))
-                        .AddToRegistry(ServiceModule.Create(ConfigureModule6))
-                        .AddToRegistry(ServiceModule.Create(ConfigureModule7))
-                        .AddToRegistry(ServiceModule.Create(ConfigureModule8))
-                        .AddToRegistry(ServiceModule.Create(ConfigureModule9))
-                        .AddToRegistry(ServiceModule.Create(ConfigureModule10))
-                        .AddToRegistry(ServiceModule.Create(ConfigureModule11))
-                        .AddToRegistry(ServiceModule.Create(ConfigureModule12))
-                        .AddToRegistry(ServiceModule.Create(ConfigureModule13))
+                        .AddToRegistry(ServiceModule.Create(RegisterDiagnostics))
+                        .AddToRegistry(ServiceModule.Create(RegisterDiagnosticsModule))
+                        .AddToRegistry(ServiceModule.Create(RegisterFirstRunAndGracefulChecker))
+                        .AddToRegistry(ServiceModule.Create(RegisterConfigurationManager))
+                        .AddToRegistry(ServiceModule.Create(RegisterServiceStateAggregator))
+                        .AddToRegistry(ServiceModule.Create(RegisterVpnConnectionConfigurator))
+                        .AddToRegistry(ServiceModule.Create(RegisterProviderDecorators))
+                        .AddToRegistry(ServiceModule.Create(RegisterUpdateNotificator))
+                        .AddToRegistry(ServiceModule.Create(RegisterSdConfigAndExtProcConfiguration))
+                        .AddToRegistry(ServiceModule.Create(RegisterConnectionAnalyticsParameters))
+                        .AddToRegistry(ServiceModule.Create(RegisterLoggerConfiguration))
                         .Build();
             _diagnostics =
                     _serviceRegistry.GetInstance<Diagnostics>();
