@@ -28,9 +28,9 @@ namespace Foundation.Update
 
 			// A missing key leaves the empty list; a stored JSON null deserializes to null, which
 			// is then returned.
-			if (_dataStorage.TryReadSecure(_key, out string updatesData0))
+			if (_dataStorage.TryReadSecure(_key, out string updatesData))
 			{
-				data = JsonConvert.DeserializeObject<List<T>>(updatesData0);
+				data = JsonConvert.DeserializeObject<List<T>>(updatesData);
 			}
 
 			return data;

@@ -66,7 +66,7 @@ namespace Foundation.Update
         }
 
         /// <summary>
-        /// Gets the error code force by the updater service.
+        /// Gets the error code set by the updater service.
         /// </summary>
         public UpdateError Error
         {

@@ -81,14 +81,14 @@ namespace Foundation.Update
 
         private WebRequest GetWebRequest(Uri uri)
         {
-            WebRequest httpRequest = WebRequest.Create(GetWebRequestUri(uri));
-            var webRequest = httpRequest as HttpWebRequest;
-            if (webRequest != null)
+            WebRequest webRequest = WebRequest.Create(GetWebRequestUri(uri));
+            var httpRequest = webRequest as HttpWebRequest;
+            if (httpRequest != null)
             {
-                webRequest.UserAgent = GetUserAgent();
+                httpRequest.UserAgent = GetUserAgent();
             }
 
-            return httpRequest;
+            return webRequest;
         }
 
         private Uri GetWebRequestUri(Uri uri)
@@ -120,32 +120,32 @@ namespace Foundation.Update
         private async Task<string> DownloadFileToDisk(UpdateInfo updateInfo,
                                                       CancellationToken cancellationToken)
         {
-            string tempFile = $"updater.{updateInfo.Version}.exe";
+            string tempFileName = $"updater.{updateInfo.Version}.exe";
             string updateDirectory = Path.GetDirectoryName(_updateFilePath);
             if (string.IsNullOrEmpty(updateDirectory))
             {
                 throw new UpdateException(UpdateError.InvalidUpdateDirectory);
             }
 
-            string updateFilePath = Path.Combine(updateDirectory, tempFile);
+            string tempFilePath = Path.Combine(updateDirectory, tempFileName);
             int expectedFileLength = updateInfo.Size;
-            var updateFile = new FileInfo(updateFilePath);
+            var updateFile = new FileInfo(tempFilePath);
             if (updateFile.Exists && updateFile.Length == expectedFileLength)
             {
-                return updateFilePath;
+                return tempFilePath;
             }
 
             var webRequest = GetWebRequest(updateInfo.Uri);
             webRequest.Timeout = (int)WebRequestTimeout.TotalMilliseconds;
-            await webRequest.ResumeDownloadFile(updateFilePath, cancellationToken);
+            await webRequest.ResumeDownloadFile(tempFilePath, cancellationToken);
 
-            updateFile = new FileInfo(updateFilePath);
+            updateFile = new FileInfo(tempFilePath);
             if (!updateFile.Exists || updateFile.Length != expectedFileLength)
             {
                 throw new UpdateException(UpdateError.InvalidUpdateFileSize);
             }
 
-            return updateFilePath;
+            return tempFilePath;
         }
     }
 }

@@ -9,17 +9,17 @@ namespace VirtualMachineHost
     {
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static void FieldResetter(int typemdt)
+        internal static void FieldResetter(int typeDefRow)
         {
             // Adding 0x02000000 turns a TypeDef row index into a full metadata token.
-            var type = ManifestModule.ResolveType(0x02000000 + typemdt);
-            foreach (var f in type.GetFields())
+            var type = ManifestModule.ResolveType(0x02000000 + typeDefRow);
+            foreach (var field in type.GetFields())
             {
                 // Each field's own metadata token plus 0x06000000 gives the token of the method it
                 // gets bound to.
-                var resetter = (MethodInfo)ManifestModule.ResolveMethod(f.MetadataToken + 0x06000000);
+                var resetter = (MethodInfo)ManifestModule.ResolveMethod(field.MetadataToken + 0x06000000);
                 // These are static fields, so the target object is null.
-                f.SetValue(null, Delegate.CreateDelegate(type, resetter));
+                field.SetValue(null, Delegate.CreateDelegate(type, resetter));
             }
         }
 

@@ -38,8 +38,8 @@ namespace Foundation.Vpn.ServiceDiscovery
         public async Task<GprSettings> QueryGprSettings()
         {
             var settings = await CallAsync<GprSettings>(null).ConfigureAwait(false);
-            var text = JsonConvert.SerializeObject(settings);
-            if (Interlocked.Exchange(ref _lastGprSettings, text) != text)
+            var json = JsonConvert.SerializeObject(settings);
+            if (Interlocked.Exchange(ref _lastGprSettings, json) != json)
             {
                 await _eventBus.PublishAsync(new GprSettingsUpdatedEvent(settings)).ConfigureAwait(false);
             }

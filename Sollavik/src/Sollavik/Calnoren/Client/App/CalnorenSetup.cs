@@ -25,7 +25,7 @@ namespace Sollavik.Calnoren.Client.App
   {
     [MethodImpl(MethodImplOptions.NoInlining)]
     [STAThread]
-    public static void Main(string[] o)
+    public static void Main(string[] args)
     {
       Logging.RegisterCustomWrappers();
 
@@ -35,7 +35,7 @@ namespace Sollavik.Calnoren.Client.App
 
       Diagnostics.SetUp();
 
-      var options = CommandLineParser.Parse(o);
+      var options = CommandLineParser.Parse(args);
 
       // A true result means the options were fully handled, so startup stops before the
       // single-instance check.
@@ -64,9 +64,7 @@ namespace Sollavik.Calnoren.Client.App
         bool created;
         // The initial-ownership flag only takes effect when this call creates the mutex; "created"
         // tells whether this process is the first instance.
-        var mutexSetUp = new Mutex(true, MutexName, out created);
-
-        using (mutexSetUp)
+        using (var mutex = new Mutex(true, MutexName, out created))
         {
           if (created)
           {
