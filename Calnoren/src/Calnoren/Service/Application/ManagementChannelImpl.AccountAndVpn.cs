@@ -13,7 +13,7 @@ namespace Calnoren.Service.Application
     public partial class ManagementChannelImpl : IManagementChannel, IAsyncDisposable
     {
         /// <summary>
-        /// Asynchronously signes user into subscription service.
+        /// Asynchronously signs the user in to subscription service.
         /// The procedure is completed successfully, if user provides correct credentials. 
         /// Otherwise, an exception should be raised. 
         /// </summary>
@@ -38,11 +38,11 @@ namespace Calnoren.Service.Application
 
                 // The innermost exception is used so that a failure wrapped by the task or the
                 // HTTP stack is still recognised by its own type and message.
-                var cause2 = cause.GetBaseException();
-                var message = cause2.Message;
+                var baseException = cause.GetBaseException();
+                var message = baseException.Message;
                 // A failed DNS lookup is reported as a separate fault type, so the client can tell
                 // "no internet" apart from bad credentials or a server error.
-                if (cause2 is WebException wex && wex.Status == WebExceptionStatus.NameResolutionFailure)
+                if (baseException is WebException wex && wex.Status == WebExceptionStatus.NameResolutionFailure)
                     throw new FaultException<NoInternetOperationFault>(new NoInternetOperationFault { Operation = nameof(InternalSignIn) });
                 else
                     throw CreateFaultException(nameof(InternalSignIn), message);
@@ -62,9 +62,9 @@ namespace Calnoren.Service.Application
         {
             // Sign-out has its own flag, so one sign-out and one sign-in can run side by side, but
             // two sign-outs cannot.
-            bool alreadySigningIn = Interlocked.CompareExchange(ref _isSigningOut, 1, 0) != 0;
+            bool alreadySigningOut = Interlocked.CompareExchange(ref _isSigningOut, 1, 0) != 0;
 
-            if (alreadySigningIn)
+            if (alreadySigningOut)
                 throw CreateFaultException(nameof(InternalSignOut), "Already signing out");
 
             try

@@ -31,8 +31,7 @@ namespace Calnoren.Service.Application
       {
         var connectionOptions = PremiumApiClient.CreateFakePremiumConnectionOptions(Context.Default.PropertyHolder);
         var client = new SupportApiClient(connectionOptions);
-        var result = await client.GetArticles(sectionId, locale);
-        return result;
+        return await client.GetArticles(sectionId, locale);
       }
       catch (Exception ex)
       {
@@ -47,8 +46,7 @@ namespace Calnoren.Service.Application
       {
         var connectionOptions = PremiumApiClient.CreateFakePremiumConnectionOptions(Context.Default.PropertyHolder);
         var client = new ReviewApiClient(connectionOptions);
-        var result = await client.SubmitReview(review);
-        return result;
+        return await client.SubmitReview(review);
       }
       catch (Exception ex)
       {
@@ -63,8 +61,7 @@ namespace Calnoren.Service.Application
       {
         var connectionOptions = PremiumApiClient.CreateFakePremiumConnectionOptions(Context.Default.PropertyHolder);
         var client = new SupportApiClient(connectionOptions);
-        var result = await client.CreateTicketRequest(ticketRequest);
-        return result;
+        return await client.CreateTicketRequest(ticketRequest);
       }
       catch (Exception ex)
       {
@@ -97,8 +94,7 @@ namespace Calnoren.Service.Application
         // create clients without disposing them.
         using (var client = new ApiClient<IPremiumApi>(PremiumApiClient.CreateFakePremiumConnectionOptions(Context.Default.PropertyHolder)))
         {
-          var locations = await client.InvokeAsync(x => x.GetAvailableVirtualLocations());
-          return locations;
+          return await client.InvokeAsync(x => x.GetAvailableVirtualLocations());
         }
       }
       catch (Exception ex)
@@ -110,8 +106,7 @@ namespace Calnoren.Service.Application
 
     public Task<string> GetVirtualLocation()
     {
-      var location = _virtualLocation.Value;
-      return Task.FromResult(location);
+      return Task.FromResult(_virtualLocation.Value);
     }
 
     public Task PreselectVirtualLocation(string location)
@@ -264,8 +259,7 @@ namespace Calnoren.Service.Application
     {
       try
       {
-        var result = await NetworkInformationFilter.GetActiveAdapterSsidAsync();
-        return result;
+        return await NetworkInformationFilter.GetActiveAdapterSsidAsync();
       }
       catch (Exception ex)
       {
@@ -279,8 +273,7 @@ namespace Calnoren.Service.Application
     {
       try
       {
-        var result = await FirstRunService.GetFirstRunState();
-        return result;
+        return await FirstRunService.GetFirstRunState();
       }
       catch (Exception ex)
       {
@@ -294,8 +287,7 @@ namespace Calnoren.Service.Application
     {
       try
       {
-        var locations = await Context.Default.PropertyHolder.Get<IQuickLocationsHolder>().GetQuickLocations();
-        return locations;
+        return await Context.Default.PropertyHolder.Get<IQuickLocationsHolder>().GetQuickLocations();
       }
       catch (Exception ex)
       {
@@ -389,9 +381,7 @@ namespace Calnoren.Service.Application
     {
       try
       {
-        // The holder value is cast through Bool before converting to bool; a value of another type
-        // fails the cast and surfaces as fault 47386.
-        var accepted = (Bool)_gdprPolicyAcceptedHolder.Value;
+        var accepted = _gdprPolicyAcceptedHolder.Value;
         return Task.FromResult((bool)accepted);
       }
       catch (Exception ex)
@@ -407,7 +397,7 @@ namespace Calnoren.Service.Application
       try
       {
         // Stores the choice as given, so passing false withdraws a previous acceptance.
-        _gdprPolicyAcceptedHolder.Value = (Bool)accept;
+        _gdprPolicyAcceptedHolder.Value = accept;
         return TaskServices.CompletedTask;
       }
       catch (Exception ex)
@@ -522,11 +512,11 @@ namespace Calnoren.Service.Application
             // The null-conditional chain can yield null; the status is then reported as null.
             var connectionStatus = propertyHolder.Get<IStatus>().Endpoints?.ConnectionPath?.State;
 
-            // connectionPath is dereferenced without a null check, so a missing NetworkInformation
+            // networkInformation is dereferenced without a null check, so a missing NetworkInformation
             // property fails the whole query.
-            var connectionPath = propertyHolder.Get<IStatus>().GetProperty<NetworkInformation>();
-            Logger.Info($"connectionPath->UserId: { connectionPath.UserId}");
-            Logger.Info($"connectionPath->ExternalIp: {connectionPath.ExternalIp}");
+            var networkInformation = propertyHolder.Get<IStatus>().GetProperty<NetworkInformation>();
+            Logger.Info($"connectionPath->UserId: { networkInformation.UserId}");
+            Logger.Info($"connectionPath->ExternalIp: {networkInformation.ExternalIp}");
 
             keyedValues.Add(new KeyedValueMetadata
             {
@@ -534,8 +524,8 @@ namespace Calnoren.Service.Application
               Metadata = new Dictionary<string, string>()
               {
                 { ConnectionStatusKeyNames.StatusName, ((int?)connectionStatus)?.ToString() },
-                { ConnectionStatusKeyNames.UserIdName, connectionPath.UserId },
-                { ConnectionStatusKeyNames.ExternalIPName, connectionPath.ExternalIp },
+                { ConnectionStatusKeyNames.UserIdName, networkInformation.UserId },
+                { ConnectionStatusKeyNames.ExternalIPName, networkInformation.ExternalIp },
                 { ConnectionStatusKeyNames.UploadName, "32" },
                 { ConnectionStatusKeyNames.DownloadName, "24" },
                 { ConnectionStatusKeyNames.PingName, "0.99" },

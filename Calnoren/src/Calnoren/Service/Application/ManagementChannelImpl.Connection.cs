@@ -27,7 +27,6 @@ using Calnoren.Service.Management;
 using NLog;
 using Foundation.NativeCrashReport;
 using Calnoren.Common.Support;
-using Foundation.Common.Networking;
 using Calnoren.Service.Support;
 using Calnoren.Service.Settings;
 using Foundation.Vpn.Sdk;
@@ -47,9 +46,9 @@ namespace Calnoren.Service.Application
             // The handler is detached while the location is written, so this change does not
             // invalidate the subscription configuration. It is then re-attached. If SetValue
             // throws, the handler stays detached.
-            _generalSettings.ValueChanged -= OnGeneralSettingsGeneralSettingsChanged;
+            _generalSettings.ValueChanged -= OnGeneralSettingsChanged;
             _generalSettings.SetValue(_generalSettings.Value.With(g => g.CurrentVpnLocationName = location));
-            _generalSettings.ValueChanged += OnGeneralSettingsGeneralSettingsChanged;
+            _generalSettings.ValueChanged += OnGeneralSettingsChanged;
             // The reconnect reads the location back from _generalSettings, so it must follow the
             // SetValue above.
             await InternalReconnect().ConfigureAwait(false);
@@ -274,8 +273,7 @@ namespace Calnoren.Service.Application
                     _typeCache[scope] = p.Scope;
 
                 // The metadata reports each property's default value, not its current value.
-                var prop = new ConfigurablePropertyMetadata {Scope = scope, Name = p.Name, Value = p.DefaultValue};
-                result.Add(prop);
+                result.Add(new ConfigurablePropertyMetadata {Scope = scope, Name = p.Name, Value = p.DefaultValue});
             }
 
             return result.ToArray();
@@ -331,7 +329,7 @@ namespace Calnoren.Service.Application
             }
         }
 
-        private void OnGeneralSettingsGeneralSettingsChanged(object sender, ValueEventArgs<GeneralSettingsData> args)
+        private void OnGeneralSettingsChanged(object sender, ValueEventArgs<GeneralSettingsData> args)
         {
             _purchaseFacade.InvalidateSubscriptionConfiguration();
         }

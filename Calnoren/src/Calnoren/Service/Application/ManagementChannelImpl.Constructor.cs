@@ -345,7 +345,7 @@ namespace Calnoren.Service.Application
                     InitializeBandwidthService(_serviceRegistry);
             _bandwidthService.TrafficStatisticsChanged += KeepUsersTrafficStatistics;
 
-            _networkInformationService = _serviceRegistry.GetInstance<IIPAddressService>();
+            _ipAddressService = _serviceRegistry.GetInstance<IIPAddressService>();
 
             TryPerformAutoLogin(_registryDataContainer);
 
@@ -382,12 +382,12 @@ namespace Calnoren.Service.Application
 
             channelEvents.ChannelConnected += HandleClientChannelConnected;
 
-            var connection =
+            var vpnSessionEvents =
                 _serviceRegistry.GetInstance<IVpnSessionEvents>();
 
-            connection.ConnectionBroken += HandleConnectionBroken;
-            connection.FailedToConnect += HandleFailedToConnect;
-            connection.UnexpectedDeceased += HandleUnexpectedDeceased;
+            vpnSessionEvents.ConnectionBroken += HandleConnectionBroken;
+            vpnSessionEvents.FailedToConnect += HandleFailedToConnect;
+            vpnSessionEvents.UnexpectedDeceased += HandleUnexpectedDeceased;
 
             _helpService = _serviceRegistry.GetInstance<Calnoren.Common.Support.Zendesk.
                 IHelpService>();
@@ -399,7 +399,7 @@ namespace Calnoren.Service.Application
             _appConfigService.TrialwareStatusChanged += HandleTrialwareStatusChanged;
 
             _languageCodeIso2.ValueChanged += HandleLanguageCodeIso2Changed;
-            _generalSettings.ValueChanged += OnGeneralSettingsGeneralSettingsChanged;
+            _generalSettings.ValueChanged += OnGeneralSettingsChanged;
 
             _networkDiscoveryManager = _serviceRegistry.GetInstance<INetworkDiscoveryManager>();
             _networkChangePropertiesProvider = _serviceRegistry.GetInstance<INetworkChangePropertiesProvider>();

@@ -182,11 +182,11 @@ namespace Calnoren.Service.Application
         private readonly HelpContentLocationQueryStrategy _helpContentLocationQueryStrategy;
         private readonly EventMessageBroker _eventMessageBroker;
         private UserTrafficStatistics[] _usersTrafficStatistics = new UserTrafficStatistics[0];
-        private string quickLocation;
+        private string _chosenQuickLocation;
 
         private IVpnConnectionService Connection => _vpnConnectionService;
 
-        private UserSettingsMetadataQuery api => new UserSettingsMetadataQuery(this);
+        private UserSettingsMetadataQuery MetadataQuery => new UserSettingsMetadataQuery(this);
 
         private IEnumerable<UserSetting> ProvidedUserSettings
             => ((IUserSettingsProvider)_serviceRegistry.GetInstance<NetworkSecurityManager>()).Query();
@@ -317,7 +317,7 @@ namespace Calnoren.Service.Application
                 return false;
             }
 
-            quickLocation = location;
+            _chosenQuickLocation = location;
             return true;
         }
 

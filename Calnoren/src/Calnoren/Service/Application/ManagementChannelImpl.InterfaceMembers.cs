@@ -70,20 +70,20 @@ namespace Calnoren.Service.Application
 					// Standard output is read to the end before the process is disposed; the
 					// process is started without a wait, so this read is what waits for it to
 					// finish writing.
-					string versionCommand  = versionProcess.StandardOutput.ReadToEnd();
+					string versionOutput  = versionProcess.StandardOutput.ReadToEnd();
 
 					// Only the first non-empty output line accepted by the version filter is used;
 					// lines before it are ignored, and if none match the result stays empty.
-					string cmoResult  = versionCommand.Split( new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries )
-													  .FirstOrDefault( line => VersionStringFilter.MatchesVersionRegex( line ) );
+					string versionLine  = versionOutput.Split( new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries )
+													   .FirstOrDefault( line => VersionStringFilter.MatchesVersionRegex( line ) );
 
-					if ( cmoResult != null )
+					if ( versionLine != null )
 						{
 						// The matched line is split on the product name followed by " version" and
 						// element 1 is taken, so the line must contain that text with something
-						// after it; otherwise indexing throws and the catch below turns it into an
-						// empty result.
-						versionString = cmoResult.Split( new[] { Constants.ProductName + " version" }, StringSplitOptions.RemoveEmptyEntries )[1].TrimStart();
+						// both before and after it; otherwise indexing throws and the catch below
+						// turns it into an empty result.
+						versionString = versionLine.Split( new[] { Constants.ProductName + " version" }, StringSplitOptions.RemoveEmptyEntries )[1].TrimStart();
 						}
 					}
 				}
@@ -285,7 +285,7 @@ namespace Calnoren.Service.Application
 				{
 				try
 					{
-					return ((IServiceStateAggregator)_serviceStateAggregator).GetState( serviceId );
+					return _serviceStateAggregator.GetState( serviceId );
 					}
 				catch ( Exception e )
 					{

@@ -30,7 +30,7 @@ namespace Calnoren.Service.Application
             await new SwitchToThreadPool();
 
             // Returns the stored value without validation, which may be null if none was chosen.
-            return quickLocation;
+            return _chosenQuickLocation;
         }
 
         public async Task<Article[]> GetArticlesBy(long sectionId, string locale)

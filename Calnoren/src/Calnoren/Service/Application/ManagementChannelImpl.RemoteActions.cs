@@ -149,7 +149,7 @@ namespace Calnoren.Service.Application
         /// </summary>
         public KeyedValueMetadata[] GetUserSettingsMetadata()
         {
-            return api.GetUserSettingsMetadata().Select(o => new KeyedValueMetadata()
+            return MetadataQuery.GetUserSettingsMetadata().Select(o => new KeyedValueMetadata()
             {
                 Key = o.Key,
                 Value = o.Property.Value

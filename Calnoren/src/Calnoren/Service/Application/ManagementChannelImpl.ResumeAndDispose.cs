@@ -102,8 +102,8 @@ namespace Calnoren.Service.Application
       _backendFactory.Dispose();
       Logger.Trace("Disposing events broadcaster.");
 
-      var status = await _eventsBroadcaster.IsTargetCollectionEmptyAsync();
-      if (!status) Logger.Warn(CultureInfo.InvariantCulture, "Events broadcaster is not empty.", "/ManagementChannelImpl/Dispose:FAILED");
+      var isEmpty = await _eventsBroadcaster.IsTargetCollectionEmptyAsync();
+      if (!isEmpty) Logger.Warn(CultureInfo.InvariantCulture, "Events broadcaster is not empty.", "/ManagementChannelImpl/Dispose:FAILED");
 
       await _eventsBroadcaster.DisposeAsync();
       Logger.Trace("Stopping graceful checker.");

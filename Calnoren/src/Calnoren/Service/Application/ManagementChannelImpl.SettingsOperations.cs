@@ -59,7 +59,7 @@ namespace Calnoren.Service.Application
 
             // Several fields are fixed strings, while the version, release and product name are
             // read from this assembly's attributes, so they follow the build.
-            var result = new ProductInstance
+            return new ProductInstance
             {
                 FullImageName = System.Diagnostics.Process.GetCurrentProcess().MainModule?.FileName ?? string.Empty,
                 DisplayName = assembly.GetProductName(),
@@ -80,15 +80,13 @@ namespace Calnoren.Service.Application
                 Release = assembly.GetProductRelease(),
                 Version = assembly.GetProductVersion()
             };
-
-            return result;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         private static IValueProvider<string> CreateChannelProvider(IValueProvider<string> clientTagProvider)
         {
-            // The client tag is projected through dj to get the product tag used as one candidate
-            // channel value.
+            // The client tag is projected through ExtractLocationParamFrom, which takes its second
+            // '-'-separated field, to get one candidate channel value.
             var parsedProductTagProvider = clientTagProvider
                 .Project<string, string>(ExtractLocationParamFrom);
 
@@ -96,14 +94,13 @@ namespace Calnoren.Service.Application
             // the tag second.
             var providers = new IValueProvider<string>[]
             {
-                ((QuirkContainer)Quirks.Instance).Get<string>(ProtectedStrings.Get(3040)),
+                Quirks.Instance.Get<string>(ProtectedStrings.Get(3040)),
                 parsedProductTagProvider
             };
 
             // The coalesced provider yields one channel value drawn from these two candidates in
             // the order listed.
-            var result = providers.Coalesce();
-            return result;
+            return providers.Coalesce();
         }
 
         /// <summary>
@@ -458,7 +455,7 @@ namespace Calnoren.Service.Application
                 // Select is lazy, so ToBacking runs for each element only when
                 // SetBackingProperties enumerates the sequence; an error in any element is raised
                 // inside that call. A null properties array throws and is reported as a fault.
-                var backingProperties = properties.Select(am => am.ToBacking());
+                var backingProperties = properties.Select(property => property.ToBacking());
                 ConfigurableProperties.SetBackingProperties(SettingsStore.Default, backingProperties);
                 SettingsStore.Default.Save();
             }, ProtectedStrings.Get(3348));
@@ -472,12 +469,11 @@ namespace Calnoren.Service.Application
                 // ToArray forces enumeration inside SafeInvoke so that a failure while reading is
                 // caught here. A lazy sequence would instead fail later, during WCF serialisation,
                 // outside the fault conversion.
-                var result = UserSettings.GetAll(keys).Select(am => new KeyedValueMetadata
+                return UserSettings.GetAll(keys).Select(setting => new KeyedValueMetadata
                 {
-                    Key = am.Key,
-                    Value = am.Value
+                    Key = setting.Key,
+                    Value = setting.Value
                 }).ToArray();
-                return result;
             }, ProtectedStrings.Get(3406));
         }
 
@@ -488,10 +484,10 @@ namespace Calnoren.Service.Application
             {
                 // This sequence is passed unmaterialised, so the projection runs whenever SetAll
                 // enumerates it. A null settings array surfaces as a fault, not as a silent no-op.
-                var values = settings.Select(am => new KeyedValue
+                var values = settings.Select(setting => new KeyedValue
                 {
-                    Key = am.Key,
-                    Value = am.Value
+                    Key = setting.Key,
+                    Value = setting.Value
                 });
                 UserSettings.SetAll(values);
             }, ProtectedStrings.Get(3444));
@@ -503,16 +499,14 @@ namespace Calnoren.Service.Application
             // Unlike the settings methods, the support calls are not wrapped, so their exceptions
             // reach WCF without GenericOperationFault conversion.
             var supportChannel = ServiceRegistry.Instance.GetInstance<ISupportChannel>();
-            var result = await supportChannel.GetSections(locale);
-            return result;
+            return await supportChannel.GetSections(locale);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public async Task<Vote> CreateVote(Vote vote)
         {
             var supportChannel = ServiceRegistry.Instance.GetInstance<ISupportChannel>();
-            var result = await supportChannel.CreateVote(vote);
-            return result;
+            return await supportChannel.CreateVote(vote);
         }
     }
 }

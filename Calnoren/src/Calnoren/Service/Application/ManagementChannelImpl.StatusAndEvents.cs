@@ -92,8 +92,7 @@ namespace Calnoren.Service.Application
             {
                 // Run on the thread pool because address lookup may block; null when there is no
                 // default local address.
-                var result = await Task.Run(() => PlatformServices.NetworkInterfaceStatusMonitor.GetDefaultLocalAddress()?.ToString()).ConfigureAwait(false);
-                return result;
+                return await Task.Run(() => PlatformServices.NetworkInterfaceStatusMonitor.GetDefaultLocalAddress()?.ToString()).ConfigureAwait(false);
             }
             catch (Exception e)
             {

@@ -94,7 +94,7 @@ namespace Calnoren.Service.Application
         private readonly IValueProvider<ClientState> _clientState;
         private readonly IProductInstance
         _productInstance;
-        private readonly IIPAddressService _networkInformationService;
+        private readonly IIPAddressService _ipAddressService;
         private readonly IAppConfigService _appConfigService;
         private readonly IVpnSessionStatistic _vpnSessionStatistic;
         private readonly INetworkChangePropertiesProvider _networkChangePropertiesProvider;
@@ -205,11 +205,11 @@ namespace Calnoren.Service.Application
 
         private void TrackInstallerEvent(string jsonString)
         {
-            var obj = ObjectFormatter.FromJson<Dictionary<string, object>>(jsonString);
+            var eventData = ObjectFormatter.FromJson<Dictionary<string, object>>(jsonString);
             object nameObj;
             // Lines with no name, or a name that is not a non-empty string, are skipped with a
             // warning. They are not counted as failures, so they are not kept for retry.
-            if (!obj.TryGetValue(MessageTitles.EventName, out nameObj))
+            if (!eventData.TryGetValue(MessageTitles.EventName, out nameObj))
             {
                 Logger.Warn("Missing event name: {0}", jsonString);
                 return;
@@ -220,17 +220,17 @@ namespace Calnoren.Service.Application
                 Logger.Warn("Invalid event name: {0}", jsonString);
                 return;
             }
-            object props;
+            object propertiesObj;
             // Tracking properties are optional. If the key is missing or its value is not a
             // string-keyed dictionary, the event is sent by name alone.
-            Dictionary<string, object> dic = null;
-            if (obj.TryGetValue(MessageTitles.TrackingProperties, out props))
+            Dictionary<string, object> properties = null;
+            if (eventData.TryGetValue(MessageTitles.TrackingProperties, out propertiesObj))
             {
-                dic = props as Dictionary<string, object>;
+                properties = propertiesObj as Dictionary<string, object>;
             }
-            if (dic != null)
+            if (properties != null)
             {
-                _eventTracker.Track(name, dic);
+                _eventTracker.Track(name, properties);
             }
             else
             {
@@ -247,28 +247,28 @@ namespace Calnoren.Service.Application
                 return;
             }
 
-            var failItems = new List<string>();
+            var failedLines = new List<string>();
             // Each line of the file is one JSON object describing a single installer event.
-            var itmes = File.ReadAllLines(path);
-            foreach (var i in itmes)
+            var lines = File.ReadAllLines(path);
+            foreach (var line in lines)
             {
                 try
                 {
-                    TrackInstallerEvent(i);
+                    TrackInstallerEvent(line);
                     // The short pause spaces out the installer events. A failure on a line affects
                     // only that line, so the loop goes on with the rest.
                     await Task.Delay(10);
                 }
                 catch
                 {
-                    failItems.Add(i);
+                    failedLines.Add(line);
                 }
             }
             // Only lines that threw are written back, so they are retried on a later run and lines
             // already tracked are not sent twice. When every line succeeds, the file is removed.
-            if (failItems.Count > 0)
+            if (failedLines.Count > 0)
             {
-                File.WriteAllLines(path, failItems);
+                File.WriteAllLines(path, failedLines);
             }
             else
             {
