@@ -12,7 +12,7 @@ namespace Calnoren
     }
 
     /// <summary>
-    /// The obfuscator's runtime-init call; it has nothing to set up.
+    /// The runtime-init call; it has nothing to set up.
     /// </summary>
     internal static class RuntimeHelper
     {

@@ -56,10 +56,9 @@ internal sealed class ServiceApplication
       await syncLock.WaitAsync();
       try
       {
-         ChannelEventsBehavior channelErrorService = new ChannelEventsBehavior();
-         managementChannel = new ManagementChannelImpl(channelErrorService);
-         ICommunicationObject communicationObject = await ServiceHostFactory.CreateAsync(managementChannel, new ChannelEventsBehavior[] { channelErrorService });
-         serviceHost = communicationObject;
+         ChannelEventsBehavior channelEvents = new ChannelEventsBehavior();
+         managementChannel = new ManagementChannelImpl(channelEvents);
+         serviceHost = await ServiceHostFactory.CreateAsync(managementChannel, new ChannelEventsBehavior[] { channelEvents });
          // A first install or first update suppresses the automatic client launch for this start
          // only; later logons still pass false.
          bool firstRun = managementChannel.FirstRunService.IsFirstInstall || managementChannel.FirstRunService.IsFirstUpdate;
@@ -146,19 +145,19 @@ internal sealed class ServiceApplication
       {
          Logger.Error(ex, CultureInfo.InvariantCulture, ProtectedStrings.Get(6802));
       }
-      catch (CommunicationException ex2)
+      catch (CommunicationException ex)
       {
-         Logger.Error(ex2, CultureInfo.InvariantCulture, ProtectedStrings.Get(6856));
+         Logger.Error(ex, CultureInfo.InvariantCulture, ProtectedStrings.Get(6856));
          serviceHost.Abort();
       }
-      catch (System.TimeoutException ex3)
+      catch (System.TimeoutException ex)
       {
-         Logger.Warn(ex3, CultureInfo.InvariantCulture, ProtectedStrings.Get(6934), CloseTimeout);
+         Logger.Warn(ex, CultureInfo.InvariantCulture, ProtectedStrings.Get(6934), CloseTimeout);
          serviceHost.Abort();
       }
-      catch (Exception ex4)
+      catch (Exception ex)
       {
-         Logger.Error(ex4, CultureInfo.InvariantCulture, ProtectedStrings.Get(6856));
+         Logger.Error(ex, CultureInfo.InvariantCulture, ProtectedStrings.Get(6856));
          serviceHost.Abort();
       }
       finally

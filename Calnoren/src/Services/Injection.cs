@@ -9,15 +9,15 @@ namespace Services
         internal static Module _module;
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static void InjectionMethod(int typemdt)
+        internal static void InjectionMethod(int typeDefRow)
         {
-            // 0x02000000 selects the type-definition token table, so typemdt is a row index within
+            // 0x02000000 selects the type-definition token table, so typeDefRow is a row index within
             // that table.
-            var type = _module.ResolveType(0x02000000 + typemdt);
+            var type = _module.ResolveType(0x02000000 + typeDefRow);
             foreach (var field in type.GetFields())
             {
-                // The field's row index is reused as a method row, so each field must match a
-                // method with the same index.
+                // Adding 0x06000000 to the field's token (table 0x04) gives the member-reference token
+                // (table 0x0A) with the same row index, which must resolve to a method.
                 var delegateMethod = (MethodInfo)_module.ResolveMethod(field.MetadataToken + 0x06000000);
                 field.SetValue(null, Delegate.CreateDelegate(type, delegateMethod));
             }

@@ -137,7 +137,7 @@ namespace welratia
 
             private ServiceApplication Application => m_Application;
 
-            protected override void OnStart(string[] o)
+            protected override void OnStart(string[] args)
             {
                 Application.Bootstrap();
                 // Blocks OnStart until Start finishes, so the service reports Running only
@@ -146,7 +146,7 @@ namespace welratia
                 StartAsync().GetAwaiter().GetResult();
             }
 
-            protected override bool OnPowerEvent(PowerBroadcastStatus o) => Application.HandlePowerEvent(o);
+            protected override bool OnPowerEvent(PowerBroadcastStatus powerStatus) => Application.HandlePowerEvent(powerStatus);
 
             protected override void OnSessionChange(SessionChangeDescription changeDescription)
             {

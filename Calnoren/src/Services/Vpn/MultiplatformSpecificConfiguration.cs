@@ -27,7 +27,7 @@ namespace Services.Vpn
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void ConfigureOptions(VpnOptionsBuilder o)
+        public void ConfigureOptions(VpnOptionsBuilder builder)
         {
             var generalSettings = GeneralSettings?.Value;
 
@@ -35,8 +35,8 @@ namespace Services.Vpn
             // connection.
             if (generalSettings != null)
             {
-                o.PreventIPLeaks(generalSettings.PreventIPLeak);
-                o.BypassDomains(generalSettings.BypassDomains);
+                builder.PreventIPLeaks(generalSettings.PreventIPLeak);
+                builder.BypassDomains(generalSettings.BypassDomains);
 
                 // Only active entries are passed on. The query is lazy, so the list is read when
                 // the builder enumerates it, not at this line.
@@ -46,7 +46,7 @@ namespace Services.Vpn
 
                 // A missing list becomes an empty array, so the builder always receives a sequence
                 // even when no sites are stored.
-                o.BypassDomainsList(
+                builder.BypassDomainsList(
                     bypassDomains 
                     ?? new string[0]
                     );

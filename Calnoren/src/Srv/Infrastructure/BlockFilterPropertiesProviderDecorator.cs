@@ -33,7 +33,7 @@ namespace Srv.Infrastructure
             // The wrapped provider is seeded before subscribing, so it holds the current values
             // even if no change event ever fires.
             NextProvider.IsEnabled = configuration.BlockFilter;
-            NextProvider.WasConnected = (bool)wasConnectedProvider.Value;
+            NextProvider.WasConnected = wasConnectedProvider.Value;
             configuration.BlockFilterChanged += OnBlockFilterChanged;
             // Keeps the unsubscribe as a disposable so Dispose can detach the handler from the
             // configuration, which may outlive this object.
@@ -44,10 +44,10 @@ namespace Srv.Infrastructure
         }
         
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private void OnBlockFilterChanged(object? o, ValueEventArgs<bool> @as) => NextProvider.IsEnabled = @as.Value;
+        private void OnBlockFilterChanged(object? sender, ValueEventArgs<bool> e) => NextProvider.IsEnabled = e.Value;
         
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private void OnWasConnectedChanged(object? o, ValueEventArgs<Bool> @as) => NextProvider.WasConnected = (bool)@as.Value;
+        private void OnWasConnectedChanged(object? sender, ValueEventArgs<Bool> e) => NextProvider.WasConnected = e.Value;
         
         private IBlockFilterPropertiesProvider NextProvider
         {

@@ -96,7 +96,7 @@ namespace Srv.Infrastructure
         {
             try
             {
-                EventTracker.Track(metadata.EventName, (IDictionary<string, object>)metadata.Properties);
+                EventTracker.Track(metadata.EventName, metadata.Properties);
             }
             catch (Exception exception)
             {

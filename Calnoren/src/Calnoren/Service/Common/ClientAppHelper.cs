@@ -12,7 +12,7 @@ namespace Calnoren.Service.Common
     public static class ClientAppHelper
     {
         /// <summary>
-        /// The client launcher's file name (built by 002).
+        /// The client launcher's file name.
         /// </summary>
         public const string ClientFileName = "Sollavik.exe";
 

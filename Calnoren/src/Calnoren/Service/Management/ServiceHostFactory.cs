@@ -65,11 +65,11 @@ namespace Calnoren.Service.Management
         /// </summary>
         private sealed class TaskResultBehavior : IOperationBehavior
         {
-            private readonly PropertyInfo _result;
+            private readonly PropertyInfo _resultProperty;
 
-            private TaskResultBehavior(PropertyInfo result)
+            private TaskResultBehavior(PropertyInfo resultProperty)
             {
-                _result = result;
+                _resultProperty = resultProperty;
             }
 
             public static void Apply(OperationDescription operation)
@@ -89,7 +89,7 @@ namespace Calnoren.Service.Management
             {
                 if (dispatchOperation.Invoker.IsSynchronous)
                 {
-                    dispatchOperation.Invoker = new TaskResultInvoker(dispatchOperation.Invoker, _result);
+                    dispatchOperation.Invoker = new TaskResultInvoker(dispatchOperation.Invoker, _resultProperty);
                 }
             }
 
@@ -109,12 +109,12 @@ namespace Calnoren.Service.Management
         private sealed class TaskResultInvoker : IOperationInvoker
         {
             private readonly IOperationInvoker _invoker;
-            private readonly PropertyInfo _result;
+            private readonly PropertyInfo _resultProperty;
 
-            public TaskResultInvoker(IOperationInvoker invoker, PropertyInfo result)
+            public TaskResultInvoker(IOperationInvoker invoker, PropertyInfo resultProperty)
             {
                 _invoker = invoker;
-                _result = result;
+                _resultProperty = resultProperty;
             }
 
             public bool IsSynchronous => true;
@@ -137,7 +137,7 @@ namespace Calnoren.Service.Management
                     throw new TargetInvocationException(e);
                 }
 
-                return _result?.GetValue(task);
+                return _resultProperty?.GetValue(task);
             }
 
             public IAsyncResult InvokeBegin(object instance, object[] inputs, AsyncCallback callback, object state) => throw new NotSupportedException();

@@ -41,7 +41,7 @@ namespace Calnoren.Service.Desktop.Network
             // The subscription may not be made; then _networkSettingsSubscription stays null and
             // settings changes are not followed after construction.
             networkSettings.TryObserveValueChanged(
-                new ValueEventHandler<NetworkSettingsData>(OnNetworkSettingsChanged),
+                OnNetworkSettingsChanged,
                 out _networkSettingsSubscription);
         }
 

@@ -44,14 +44,14 @@ namespace Dalnono.Service.Common.Service
         private IEventBus EventBus { get; }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private static GprSettingsData TransferGprSettings(GprSettings o)
+        private static GprSettingsData TransferGprSettings(GprSettings settings)
         {
             // Bypass endpoints become the backup list and direct endpoints the primary list;
             // ToArray copies them so later changes to the settings do not reach callers.
             return new GprSettingsData
             {
-                BackupUrls = o.Endpoints.Bypass.ToArray(),
-                PrimaryUrls = o.Endpoints.Direct.ToArray(),
+                BackupUrls = settings.Endpoints.Bypass.ToArray(),
+                PrimaryUrls = settings.Endpoints.Direct.ToArray(),
             };
         }
 
@@ -74,8 +74,7 @@ namespace Dalnono.Service.Common.Service
             // Moves the rest of this method onto the thread pool, so the discoverer call does not
             // run on the caller's context.
             await ContextEx.SwitchToThreadPool(false);
-            var trackingSettings = await TrackingSettingsDiscoverer.QueryTrackingSettings();
-            return trackingSettings;
+            return await TrackingSettingsDiscoverer.QueryTrackingSettings();
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
