@@ -23,7 +23,7 @@ using Xunit;
 namespace Calnoren.Tests.Service
 {
     /// <summary>
-    /// The channel's jobs, on a channel built as ServiceApplication.Start builds it, against the backend stand-in.
+    /// The channel's operations, on a channel built as ServiceApplication.Start builds it, against the backend stand-in.
     /// </summary>
     public sealed class ChannelTests : IClassFixture<BackendFixture>
     {
@@ -90,7 +90,7 @@ namespace Calnoren.Tests.Service
                 var review = await c.SubmitReview(new Review { Rating = 4, Comment = subject });
                 Assert.True(review.Accepted);
 
-                // The first contract's forms of the same jobs go their own ways to the backend.
+                // The first contract's forms of the same operations go their own ways to the backend.
                 Assert.Equal(2, (await c.GetSections("en")).Length);
                 Assert.Equal(new long[] { 11, 12 }, (await c.GetArticles(1, "en")).Select(a => a.Id));
                 await c.CreateVote(new Vote { ArticleId = 11, Value = 1 });

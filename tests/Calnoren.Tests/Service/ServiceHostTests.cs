@@ -24,7 +24,7 @@ using Xunit;
 namespace Calnoren.Tests.Service
 {
     /// <summary>
-    /// The service's jobs outside the client's calls: the host's events, the updater, exception tracking and discovery settings.
+    /// What the service does outside the client's calls: the host's events, the updater, exception tracking and discovery settings.
     /// </summary>
     public sealed class ServiceHostTests : IClassFixture<BackendFixture>
     {
