@@ -86,7 +86,7 @@ namespace Calnoren.Tests.Service
                 Assert.Contains("Erste Schritte", (await c.GetHelpSections("de")).Select(s => s.Name));
                 Assert.Equal(new long[] { 21 }, (await c.GetArticlesBy(2, "en")).Select(a => a.Id));
                 var vote = await c.SetArticleVote(new Vote { ArticleId = 12, Value = -1 });
-                var ticket = await c.SubmitTicketRequest(new TicketRequest { Email = "t8@example.org", Subject = subject, Description = "Cannot connect." });
+                var ticket = await c.SubmitTicketRequest(new TicketRequest { Email = "test@example.org", Subject = subject, Description = "Cannot connect." });
                 var review = await c.SubmitReview(new Review { Rating = 4, Comment = subject });
                 Assert.True(review.Accepted);
 
@@ -393,7 +393,7 @@ namespace Calnoren.Tests.Service
             Assert.True(condition());
         }
 
-        private static string NewName() => "t8-" + Guid.NewGuid().ToString("N").Substring(0, 12);
+        private static string NewName() => "test-" + Guid.NewGuid().ToString("N").Substring(0, 12);
 
         private JObject State() => JObject.Parse(_backend.Post("TestApi/State", "{}"));
 
